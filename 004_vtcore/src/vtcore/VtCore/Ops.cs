@@ -191,7 +191,7 @@ internal static class Ops
                     var td = l.Ytd?.TextureDict;
                     if (td == null)
                     {
-                        var drawable = l.Drawables.FirstOrDefault().d ?? throw new VtException("Kein Modell gefunden.");
+                        var drawable = l.Drawables.FirstOrDefault().Drawable ?? throw new VtException("Kein Modell gefunden.");
                         if (drawable.ShaderGroup == null) throw new VtException("Das Modell hat keine Shader-Gruppe.");
                         td = drawable.ShaderGroup.TextureDictionary;
                         if (td == null)
