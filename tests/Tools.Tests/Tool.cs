@@ -23,7 +23,7 @@ static class Tool
         var dir = Path.Combine(Root, project, "bin", Configuration);
         var exe = Directory.GetFiles(dir, "*.exe", SearchOption.AllDirectories).FirstOrDefault(f => f.Contains("net48"));
         var psi = new ProcessStartInfo(exe != null ? "mono" : "dotnet") { WorkingDirectory = cwd, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
-        psi.ArgumentList.Add(exe ?? Directory.GetFiles(Path.Combine(dir, "net10.0"), Path.GetFileName(project) + ".dll").Single());
+        psi.ArgumentList.Add(exe ?? Path.ChangeExtension(Directory.GetFiles(Path.Combine(dir, "net10.0"), "*.runtimeconfig.json").Single(), null).Replace(".runtimeconfig", ".dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)!;
         p.StandardInput.Close();
@@ -31,6 +31,22 @@ static class Tool
         var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         return (p.ExitCode, output + err.Result);
+    }
+
+    /// <summary>Runs vtcore with a request file; the answer is its JSON line.</summary>
+    public static (int Code, System.Text.Json.Nodes.JsonNode Answer) Vtcore(string dir, string command, object request)
+    {
+        var req = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".json");
+        File.WriteAllText(req, System.Text.Json.JsonSerializer.Serialize(request));
+        var (code, output) = Run("004_vtcore/src/vtcore", dir, command, req);
+        return (code, System.Text.Json.Nodes.JsonNode.Parse(output)!);
+    }
+
+    public static System.Text.Json.Nodes.JsonNode VtcoreOk(string dir, string command, object request)
+    {
+        var (code, answer) = Vtcore(dir, command, request);
+        Xunit.Assert.True(code == 0, answer.ToJsonString());
+        return answer;
     }
 
     public static string TempDir()

@@ -11,20 +11,9 @@ public class VtcoreTests
 {
     readonly string dir = TempDir();
 
-    (int Code, JsonNode Answer) Vt(string command, object request)
-    {
-        var req = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".json");
-        File.WriteAllText(req, JsonSerializer.Serialize(request));
-        var (code, output) = Run("004_vtcore/src/vtcore", dir, command, req);
-        return (code, JsonNode.Parse(output)!);
-    }
+    (int Code, JsonNode Answer) Vt(string command, object request) => Vtcore(dir, command, request);
 
-    JsonNode Ok(string command, object request)
-    {
-        var (code, answer) = Vt(command, request);
-        Assert.True(code == 0, answer.ToJsonString());
-        return answer;
-    }
+    JsonNode Ok(string command, object request) => VtcoreOk(dir, command, request);
 
     string Error(string command, object request)
     {
@@ -34,8 +23,10 @@ public class VtcoreTests
         return answer["error"]!.GetValue<string>();
     }
 
+    string Image(string name, int w, int h, bool alpha) => Image(dir, name, w, h, alpha);
+
     /// <summary>A VTRGBA1 image: a gradient, with falling alpha when asked.</summary>
-    string Image(string name, int w, int h, bool alpha)
+    internal static string Image(string dir, string name, int w, int h, bool alpha)
     {
         var path = Path.Combine(dir, name);
         var data = new byte[16 + w * h * 4];
@@ -74,7 +65,7 @@ public class VtcoreTests
     JsonNode Ydr(string name, params object[] meshes) => Ok("build-ydr", new { name, @out = Path.Combine(dir, name + ".ydr"), meshes });
 
     /// <summary>A drawable in CodeWalker's XML: one quad at height z, offset along x.</summary>
-    static string DrawableXml(string tag, string name, float x, float z) =>
+    internal static string DrawableXml(string tag, string name, float x, float z) =>
         $"<{tag}><Name>{name}</Name><ShaderGroup><Shaders><Item><Name>vehicle_tire</Name><FileName>vehicle_tire.sps</FileName><Parameters /></Item></Shaders></ShaderGroup>" +
         "<DrawableModelsHigh><Item><RenderMask value=\"255\" /><BoneIndex value=\"0\" /><Geometries><Item><ShaderIndex value=\"0\" />" +
         "<VertexBuffer><Layout type=\"GTAV1\"><Position /><Normal /></Layout><Data2>" +
