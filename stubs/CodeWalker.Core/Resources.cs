@@ -15,7 +15,7 @@ namespace CodeWalker.GameFiles
     {
         public uint Hash;
         public MetaHash(uint h) { Hash = h; }
-        public override string ToString() => JenkIndex.TryGetString(Hash) is string s && s.Length > 0 ? s : "hash_" + Hash.ToString("X8");
+        public override string ToString() => Hash == 0 ? string.Empty : JenkIndex.TryGetString(Hash) is string s && s.Length > 0 ? s : "hash_" + Hash.ToString("X8");
         public static implicit operator uint(MetaHash h) => h.Hash;
         public static implicit operator MetaHash(uint v) => new MetaHash(v);
     }
@@ -472,7 +472,85 @@ namespace CodeWalker.GameFiles
 
     public class YmapFile : MetaFile { }
 
-    public class YtypFile : MetaFile { }
+    public class YtypFile : MetaFile
+    {
+        public MetaHash NameHash;
+        public Archetype[] AllArchetypes;
+
+        // Archetypes set in code are written as CodeWalker's CMapTypes XML.
+        internal override XElement Write(string folder)
+            => AllArchetypes == null ? Document : new XElement("CMapTypes",
+                new XElement("extensions"),
+                new XElement("archetypes", AllArchetypes.Select(a => a.ToXml())),
+                new XElement("name", NameHash.ToString()),
+                new XElement("dependencies"),
+                new XElement("compositeEntityTypes"));
+    }
+
+    public enum rage__fwArchetypeDef__eAssetType : uint
+    {
+        ASSET_TYPE_UNINITIALIZED = 0,
+        ASSET_TYPE_FRAGMENT = 1,
+        ASSET_TYPE_DRAWABLE = 2,
+        ASSET_TYPE_DRAWABLEDICTIONARY = 3,
+        ASSET_TYPE_ASSETLESS = 4,
+    }
+
+    public struct CBaseArchetypeDef
+    {
+        public float lodDist;
+        public uint flags;
+        public Vector3 bbMin;
+        public Vector3 bbMax;
+        public Vector3 bsCentre;
+        public float bsRadius;
+        public float hdTextureDist;
+        public MetaHash name;
+        public MetaHash textureDictionary;
+        public rage__fwArchetypeDef__eAssetType assetType;
+        public MetaHash assetName;
+
+        internal IEnumerable<XElement> ToXml()
+        {
+            string F(float v) => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+            XElement V(string n, Vector3 v) => new XElement(n, new XAttribute("x", F(v.X)), new XAttribute("y", F(v.Y)), new XAttribute("z", F(v.Z)));
+            return new[]
+            {
+                new XElement("lodDist", new XAttribute("value", F(lodDist))), new XElement("flags", new XAttribute("value", flags)),
+                new XElement("specialAttribute", new XAttribute("value", 0)), V("bbMin", bbMin), V("bbMax", bbMax), V("bsCentre", bsCentre),
+                new XElement("bsRadius", new XAttribute("value", F(bsRadius))), new XElement("hdTextureDist", new XAttribute("value", F(hdTextureDist))),
+                new XElement("name", name.ToString()), new XElement("textureDictionary", textureDictionary.ToString()),
+                new XElement("clipDictionary"), new XElement("drawableDictionary"), new XElement("physicsDictionary"),
+                new XElement("assetType", assetType), new XElement("assetName", assetName.ToString()), new XElement("extensions"),
+            };
+        }
+    }
+
+    public struct CTimeArchetypeDefData
+    {
+        public uint timeFlags;
+    }
+
+    public struct CTimeArchetypeDef
+    {
+        public CBaseArchetypeDef _BaseArchetypeDef;
+        public CTimeArchetypeDefData _TimeArchetypeDef;
+    }
+
+    public class Archetype
+    {
+        public CBaseArchetypeDef _BaseArchetypeDef;
+
+        internal virtual XElement ToXml() => new XElement("Item", new XAttribute("type", "CBaseArchetypeDef"), _BaseArchetypeDef.ToXml());
+    }
+
+    public class TimeArchetype : Archetype
+    {
+        public CTimeArchetypeDef _TimeArchetypeDef;
+
+        internal override XElement ToXml() => new XElement("Item", new XAttribute("type", "CTimeArchetypeDef"), _TimeArchetypeDef._BaseArchetypeDef.ToXml(),
+            new XElement("timeFlags", new XAttribute("value", _TimeArchetypeDef._TimeArchetypeDef.timeFlags)));
+    }
 
     public class YmtFile : MetaFile { }
 }

@@ -321,6 +321,12 @@ namespace CodeWalker.GameFiles
             return e;
         }
 
+        public static void LoadResourceFile<T>(T file, byte[] data, uint ver) where T : GameFile
+        {
+            var entry = CreateResourceFileEntry(ref data, ver);
+            file.Load(ResourceBuilder.Decompress(data), entry);
+        }
+
         // Lays the archive out again and writes it through its parents down to the file on disk.
         void Write()
         {
