@@ -1,0 +1,95 @@
+// Stand-in for ScriptHookVDotNet's script host: loads scripts/*.dll, ticks each script, turns typed lines into key presses.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+using GTA;
+
+static class Program
+{
+    sealed class Running
+    {
+        public Script Script;
+        public long LastTick = long.MinValue / 2;
+    }
+
+    // libuser32.so keeps the held keys that GetAsyncKeyState reports.
+    [DllImport("user32.dll")] static extern void SetKeyHeld(int virtualKey, int held);
+
+    static readonly List<Running> scripts = new List<Running>();
+
+    static void Main()
+    {
+        GameWorld.Start(Directory.GetCurrentDirectory());
+        foreach (var dll in Directory.GetFiles("scripts", "*.dll").OrderBy(f => f, StringComparer.Ordinal))
+        {
+            Type[] types;
+            try { types = Assembly.LoadFrom(dll).GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            catch (BadImageFormatException) { continue; }
+            foreach (var type in types.Where(t => t.IsSubclassOf(typeof(Script)) && !t.IsAbstract))
+            {
+                try
+                {
+                    scripts.Add(new Running { Script = (Script)Activator.CreateInstance(type) });
+                    Console.WriteLine("[host] started " + type.FullName);
+                }
+                catch (Exception e) { Console.WriteLine("[host] " + type.FullName + " failed to start: " + (e.InnerException ?? e)); }
+            }
+        }
+
+        var lines = new BlockingCollection<string>();
+        new Thread(() => { string line; while ((line = Console.ReadLine()) != null) lines.Add(line.Trim()); }) { IsBackground = true }.Start();
+        var clock = Stopwatch.StartNew();
+        long last = 0;
+        while (true)
+        {
+            long now = clock.ElapsedMilliseconds;
+            GameWorld.Step((int)(now - last));
+            last = now;
+            while (lines.TryTake(out var line))
+            {
+                if (line == "quit") { foreach (var r in scripts.ToList()) Stop(r, null); Console.WriteLine("[host] stopped"); return; }
+                Key(line);
+            }
+            foreach (var r in scripts.ToList())
+            {
+                if ((long)GameWorld.GameTime - r.LastTick < r.Script.Interval && !Game.IsPaused) continue;
+                r.LastTick = GameWorld.GameTime;
+                Run(r, () => r.Script.RaiseTick());
+            }
+            GameWorld.EndFrame();
+            Thread.Sleep(10);
+        }
+    }
+
+    /// <summary>"F6" presses a key, "+W" holds it and "-W" lets it go.</summary>
+    static void Key(string line)
+    {
+        if (line.Length == 0) return;
+        bool hold = line[0] == '+', release = line[0] == '-';
+        if (!Enum.TryParse(hold || release ? line.Substring(1) : line, true, out Keys key)) { Console.WriteLine("[host] unknown key " + line); return; }
+        if (hold || release) { SetKeyHeld((int)key, hold ? 1 : 0); if (release) return; }
+        GameWorld.Press(key);
+        foreach (var r in scripts.ToList()) Run(r, () => r.Script.RaiseKeyDown(new KeyEventArgs(key)));
+    }
+
+    static void Run(Running r, Action action)
+    {
+        try { action(); }
+        catch (Exception e) { Stop(r, e); }
+    }
+
+    static void Stop(Running r, Exception error)
+    {
+        scripts.Remove(r);
+        if (error != null) Console.WriteLine("[host] " + r.Script.GetType().FullName + " stopped: " + error);
+        try { r.Script.RaiseAborted(); } catch (Exception e) { Console.WriteLine("[host] " + r.Script.GetType().FullName + " abort failed: " + e.Message); }
+    }
+}

@@ -1,0 +1,23 @@
+/* Stand-in for the user32.dll calls of the game scripts: this process has the focus, and keys are held as the host says. */
+#include <stdint.h>
+#include <unistd.h>
+
+static volatile uint8_t held[256];
+
+void *GetForegroundWindow(void) { return (void *)1; }
+
+uint32_t GetWindowThreadProcessId(void *window, uint32_t *process_id)
+{
+    if (process_id) *process_id = (uint32_t)getpid();
+    return (uint32_t)getpid();
+}
+
+int16_t GetAsyncKeyState(int virtual_key)
+{
+    return (virtual_key >= 0 && virtual_key < 256 && held[virtual_key]) ? (int16_t)0x8000 : 0;
+}
+
+void SetKeyHeld(int virtual_key, int down)
+{
+    if (virtual_key >= 0 && virtual_key < 256) held[virtual_key] = down ? 1 : 0;
+}
