@@ -55,6 +55,20 @@ namespace GTA
         static double clock;
         static readonly HashSet<System.Windows.Forms.Keys> pressed = new HashSet<System.Windows.Forms.Keys>();
 
+        static readonly HashSet<System.Windows.Forms.Keys> held = new HashSet<System.Windows.Forms.Keys>();
+
+        /// <summary>Held movement keys walk the player: W and S along the heading, A and D sideways.</summary>
+        internal static void Hold(System.Windows.Forms.Keys key, bool down) { if (down) held.Add(key); else held.Remove(key); }
+
+        static Vector3 Walk(EntityData player)
+        {
+            var f = Forward(player.Rotation.Z);
+            var r = new Vector3(f.Y, -f.X, 0f);
+            var v = f * ((held.Contains(System.Windows.Forms.Keys.W) ? 1 : 0) - (held.Contains(System.Windows.Forms.Keys.S) ? 1 : 0))
+                  + r * ((held.Contains(System.Windows.Forms.Keys.D) ? 1 : 0) - (held.Contains(System.Windows.Forms.Keys.A) ? 1 : 0));
+            return v * 1.4f;
+        }
+
         /// <summary>A key the host passed on counts as just pressed until the frame ends.</summary>
         internal static void Press(System.Windows.Forms.Keys key) => pressed.Add(key);
         internal static bool JustPressed(System.Windows.Forms.Keys key) => pressed.Contains(key);
@@ -130,7 +144,7 @@ namespace GTA
                     continue;
                 }
                 if (e.Frozen) continue;
-                e.Position += e.Velocity * dt;
+                e.Position += (e.Handle == PlayerHandle ? Walk(e) + e.Velocity : e.Velocity) * dt;
                 e.Rotation = new Vector3(e.Rotation.X, e.Rotation.Y, e.Rotation.Z + e.RotationVelocity.Z * dt);
                 if (e.Gravity && e.Position.Z < 0f) e.Position = new Vector3(e.Position.X, e.Position.Y, 0f);
             }

@@ -75,7 +75,7 @@ static class Program
         if (line.Length == 0) return;
         bool hold = line[0] == '+', release = line[0] == '-';
         if (!Enum.TryParse(hold || release ? line.Substring(1) : line, true, out Keys key)) { Console.WriteLine("[host] unknown key " + line); return; }
-        if (hold || release) { SetKeyHeld((int)key, hold ? 1 : 0); if (release) return; }
+        if (hold || release) { SetKeyHeld((int)key, hold ? 1 : 0); GameWorld.Hold(key, hold); if (release) return; }
         GameWorld.Press(key);
         foreach (var r in scripts.ToList()) Run(r, () => r.Script.RaiseKeyDown(new KeyEventArgs(key)));
     }
