@@ -7,7 +7,7 @@ namespace GTA
 {
     public enum BlipSprite { Standard = 1, Helicopter = 43, PersonalVehicleCar = 225 }
 
-    public enum BlipColor { White = 0, Red = 1, Green = 2, Blue = 3, Yellow = 5 }
+    public enum BlipColor { White = 0, Red = 1, Green = 2, Blue = 3, Yellow = 5, Pink = 8, Orange = 17, Purple = 27 }
 
     [Flags]
     public enum AnimationFlags { None = 0, Loop = 1, StayInEndFrame = 2, UpperBodyOnly = 16, AllowRotation = 32, CancelableWithMovement = 128 }
@@ -69,6 +69,8 @@ namespace GTA
         public bool IsJumping => false;
         public bool IsFalling => false;
         public bool IsRagdoll => false;
+        public bool BlockPermanentEvents { get => Data.BlockPermanentEvents; set { Data.BlockPermanentEvents = value; } }
+        public bool CanWearHelmet { get => Data.CanWearHelmet; set { Data.CanWearHelmet = value; } }
         public bool IsInVehicle() => Data?.Vehicle > 0;
         public Vehicle CurrentVehicle => IsInVehicle() ? new Vehicle(Data.Vehicle) : null;
     }
@@ -79,6 +81,15 @@ namespace GTA
 
         public bool IsEngineRunning { get => Data.Engine; set { Data.Engine = value; } }
         public float CurrentRPM { get => Data.Rpm; set { Data.Rpm = value; } }
+        public float DirtLevel { get => Data.Dirt; set { Data.Dirt = value; } }
+        public float Speed => Velocity.Length();
+
+        /// <summary>Creates a ped of a model picked at random from the ped models of the model list.</summary>
+        public Ped CreateRandomPedOnSeat(VehicleSeat seat)
+        {
+            var peds = GameWorld.Models.Where(m => m.Value.Kind == "ped").Select(m => m.Key).ToArray();
+            return peds.Length == 0 ? null : CreatePedOnSeat(seat, new Model(peds[GTA.Math.Shared.Random.Next(peds.Length)]));
+        }
 
         /// <summary>Creates a ped of the model in the seat (-1 is the driver's).</summary>
         public Ped CreatePedOnSeat(VehicleSeat seat, Model model)
@@ -151,6 +162,8 @@ namespace GTA
         public BlipSprite Sprite { get; set; }
         public BlipColor Color { get; set; }
         public string Name { get; set; }
+        public bool IsShortRange { get; set; }
+        public float Scale { get; set; } = 1f;
 
         public bool Exists() => exists && GameWorld.Get(Entity) != null;
         public void Delete() { exists = false; }

@@ -1,5 +1,6 @@
 // Stand-in for ScriptHookVDotNet's Script, Game, Player and World: the script side of the host.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using GTA.Math;
@@ -32,8 +33,29 @@ namespace GTA
         public Wanted Wanted { get; } = new Wanted();
     }
 
+    public enum Control { Enter = 23, VehicleExit = 75, FrontendUp = 188, FrontendDown = 187, FrontendLeft = 189, FrontendRight = 190, FrontendAccept = 201, FrontendCancel = 202 }
+
+    public enum WindowTitle { CELL_EMAIL_BOD }
+
     public static class Game
     {
+        static readonly Dictionary<Control, Keys[]> controlKeys = new Dictionary<Control, Keys[]>
+        {
+            { Control.Enter, new[] { Keys.F } }, { Control.VehicleExit, new[] { Keys.F } },
+            { Control.FrontendUp, new[] { Keys.Up } }, { Control.FrontendDown, new[] { Keys.Down } }, { Control.FrontendLeft, new[] { Keys.Left } },
+            { Control.FrontendRight, new[] { Keys.Right } }, { Control.FrontendAccept, new[] { Keys.Return } }, { Control.FrontendCancel, new[] { Keys.Back, Keys.Escape } },
+        };
+
+        /// <summary>Whether a key of the control was passed on by the host this frame and the control is not disabled.</summary>
+        public static bool IsControlJustPressed(Control control)
+            => !GameWorld.Disabled(control) && controlKeys.TryGetValue(control, out var keys) && keys.Any(GameWorld.JustPressed);
+
+        public static void DisableControlThisFrame(Control control) => GameWorld.Disable(control);
+
+        /// <summary>The on-screen keyboard, not shown here: the player accepts the text offered.</summary>
+        public static string GetUserInput(WindowTitle windowTitle, string defaultText, int maxLength)
+            => defaultText == null || defaultText.Length <= maxLength ? defaultText : defaultText.Substring(0, maxLength);
+
         public static Player Player { get; } = new Player();
         public static int GameTime => GameWorld.GameTime;
         public static bool IsPaused { get => GameWorld.Paused; set => GameWorld.Paused = value; }

@@ -24,7 +24,8 @@ namespace GTA
         public Vector3 Position, Velocity, Rotation, RotationVelocity;
         public int Health = 200, MaxHealth = 200;
         public bool Persistent, Invincible, Visible = true, Collision = true, Frozen, FireProof, Gravity = true, Engine, HasCollided;
-        public float Rpm;
+        public float Rpm, Dirt;
+        public bool BlockPermanentEvents, CanWearHelmet;
         public int Vehicle, Seat = -3;
         public readonly Dictionary<int, int> Seats = new Dictionary<int, int>();
         public int FollowHandle;
@@ -72,7 +73,11 @@ namespace GTA
         /// <summary>A key the host passed on counts as just pressed until the frame ends.</summary>
         internal static void Press(System.Windows.Forms.Keys key) => pressed.Add(key);
         internal static bool JustPressed(System.Windows.Forms.Keys key) => pressed.Contains(key);
-        internal static void EndFrame() => pressed.Clear();
+        internal static void EndFrame() { pressed.Clear(); disabled.Clear(); }
+
+        static readonly HashSet<Control> disabled = new HashSet<Control>();
+        internal static void Disable(Control control) => disabled.Add(control);
+        internal static bool Disabled(Control control) => disabled.Contains(control);
 
         /// <summary>Reads the model list (models.txt: name kind class size) and places the player at the origin.</summary>
         internal static void Start(string gameFolder)
@@ -106,6 +111,12 @@ namespace GTA
             foreach (var seated in e.Seats.Values.ToList()) if (Get(seated) is EntityData p) { p.Vehicle = 0; p.Seat = -3; }
             Entities.Remove(handle);
         }
+
+        /// <summary>One line an entity: handle, model, position, speed, plate and seat.</summary>
+        internal static string Describe()
+            => string.Join(Environment.NewLine, Entities.Values.Select(e => string.Format(CultureInfo.InvariantCulture, "[world] {0} {1} {2} at {3:0.0} {4:0.0} {5:0.0} speed {6:0.0}{7}{8}",
+                e.Handle, new Model(e.ModelHash), e.IsPed ? "ped" : "vehicle", e.Position.X, e.Position.Y, e.Position.Z, e.Velocity.Length(),
+                e.Plate.Length > 0 ? " plate " + e.Plate : "", e.Vehicle != 0 ? " in " + e.Vehicle + " seat " + e.Seat : "")).Concat(new[] { "[world] end" }));
 
         internal static Vector3 Forward(float heading)
         {

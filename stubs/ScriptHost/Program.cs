@@ -69,10 +69,11 @@ static class Program
         }
     }
 
-    /// <summary>"F6" presses a key, "+W" holds it and "-W" lets it go.</summary>
+    /// <summary>"F6" presses a key, "+W" holds it and "-W" lets it go; "world" prints what a screen would show.</summary>
     static void Key(string line)
     {
         if (line.Length == 0) return;
+        if (line == "world") { Console.WriteLine(GameWorld.Describe()); return; }
         bool hold = line[0] == '+', release = line[0] == '-';
         if (!Enum.TryParse(hold || release ? line.Substring(1) : line, true, out Keys key)) { Console.WriteLine("[host] unknown key " + line); return; }
         if (hold || release) { SetKeyHeld((int)key, hold ? 1 : 0); GameWorld.Hold(key, hold); if (release) return; }
