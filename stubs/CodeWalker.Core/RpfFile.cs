@@ -287,17 +287,12 @@ namespace CodeWalker.GameFiles
             return entry;
         }
 
+        /// <summary>Whether the archive and its parents (and with recursive, its children) are OPEN and so can be written.</summary>
         public static bool EnsureValidEncryption(RpfFile file, Func<RpfFile, bool> confirm, bool recursive)
         {
             for (var f = file; f != null; f = f.Parent)
-            {
-                if (f.Encryption != RpfEncryption.OPEN && !(confirm?.Invoke(f) ?? false)) return false;
-                if (f.Encryption != RpfEncryption.OPEN) throw new NotSupportedException(f.Name + " is encrypted (" + f.Encryption + "); only OPEN archives can be written");
-            }
-            if (recursive && file.Children != null)
-                foreach (var c in file.Children)
-                    if (!EnsureValidEncryption(c, confirm, true)) return false;
-            return true;
+                if (f.Encryption != RpfEncryption.OPEN) return false;
+            return !recursive || file.Children == null || file.Children.All(c => EnsureValidEncryption(c, confirm, true));
         }
 
         public static RpfResourceFileEntry CreateResourceFileEntry(ref byte[] data, uint ver)

@@ -72,6 +72,8 @@ namespace GTA.Native
         static ModelInfo M(InputArgument[] a, int i) => GameWorld.Models.TryGetValue(I(a, i), out var m) ? m : null;
         static void Out(InputArgument[] a, int i, object value) => ((OutputArgument)a[i]).Result = value;
 
+        static (Vector3 From, Vector3 To) probe;
+
         static object Invoke(Hash hash, InputArgument[] a)
         {
             lock (GameWorld.Calls)
@@ -114,11 +116,16 @@ namespace GTA.Native
                     return null;
                 }
                 case Hash.GET_GROUND_Z_FOR_3D_COORD: Out(a, 3, 0f); return true;
-                case Hash.START_EXPENSIVE_SYNCHRONOUS_SHAPE_TEST_LOS_PROBE: return 1;
+                case Hash.START_EXPENSIVE_SYNCHRONOUS_SHAPE_TEST_LOS_PROBE:
+                    probe = (new Vector3(F(a, 0), F(a, 1), F(a, 2)), new Vector3(F(a, 3), F(a, 4), F(a, 5)));
+                    return 1;
                 case Hash.GET_SHAPE_TEST_RESULT:
                 {
-                    // The probe runs from (0,1,2) to (3,4,5) of the last call; the flat ground at 0 is hit where it crosses.
-                    Out(a, 1, true); Out(a, 2, new Vector3(0f, 0f, 0f)); Out(a, 3, Vector3.WorldUp); Out(a, 4, 0);
+                    // The last probe hits the flat ground at height 0 where it crosses it.
+                    var (from, to) = probe;
+                    bool hit = from.Z >= 0f && to.Z <= 0f && from.Z != to.Z;
+                    var point = hit ? from + (to - from) * (from.Z / (from.Z - to.Z)) : Vector3.Zero;
+                    Out(a, 1, hit); Out(a, 2, new Vector3(point.X, point.Y, 0f)); Out(a, 3, hit ? Vector3.WorldUp : Vector3.Zero); Out(a, 4, 0);
                     return 2;
                 }
                 case Hash.NEW_LOAD_SCENE_START_SPHERE: return true;
