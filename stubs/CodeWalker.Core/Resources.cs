@@ -148,13 +148,11 @@ namespace CodeWalker.GameFiles
     public class TextureDictionary
     {
         public ResourcePointerList64<Texture> Textures;
-        public uint[] TextureNameHashes;
 
         public void BuildFromTextureList(List<Texture> textures)
         {
             var sorted = textures.OrderBy(t => t.NameHash).ToArray();
             Textures = new ResourcePointerList64<Texture> { data_items = sorted };
-            TextureNameHashes = sorted.Select(t => t.NameHash).ToArray();
         }
 
         public Texture Lookup(uint hash) => Textures?.data_items?.FirstOrDefault(t => t.NameHash == hash);
@@ -385,7 +383,6 @@ namespace CodeWalker.GameFiles
     {
         public RpfFileEntry RpfFileEntry;
         public string Name;
-        public bool Loaded;
 
         protected GameFile(RpfFileEntry entry)
         {
@@ -405,7 +402,6 @@ namespace CodeWalker.GameFiles
             RpfFileEntry = entry;
             if (Name == null) Name = entry?.Name;
             Read(root, null);
-            Loaded = true;
         }
 
         public byte[] Save() => ResourceBuilder.Build(Write(null), Version);

@@ -37,7 +37,6 @@ namespace CodeWalker.GameFiles
     {
         public uint FileOffset;
         public uint FileSize;
-        public bool IsEncrypted;
         internal byte[] Pending;
 
         internal abstract int StoredLength { get; }
@@ -159,7 +158,6 @@ namespace CodeWalker.GameFiles
                     f.Name = ReadName(names, (uint)(packed & 0xFFFF));
                     f.FileSize = (uint)(packed >> 16) & 0xFFFFFF;
                     f.FileOffset = offset;
-                    f.IsEncrypted = f is RpfBinaryFileEntry b && b.EncryptionType != 0;
                     list[i] = f;
                 }
 

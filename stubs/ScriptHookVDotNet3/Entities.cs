@@ -5,12 +5,12 @@ using GTA.Math;
 
 namespace GTA
 {
-    public enum BlipSprite { Standard = 1, Helicopter = 43, PersonalVehicleCar = 225 }
+    public enum BlipSprite { Helicopter = 43 }
 
     public enum BlipColor { White = 0, Red = 1, Green = 2, Blue = 3, Yellow = 5, Pink = 8, Orange = 17, Purple = 27 }
 
     [Flags]
-    public enum AnimationFlags { None = 0, Loop = 1, StayInEndFrame = 2, UpperBodyOnly = 16, AllowRotation = 32, CancelableWithMovement = 128 }
+    public enum AnimationFlags { UpperBodyOnly = 16 }
 
     public abstract class Entity
     {
@@ -33,7 +33,6 @@ namespace GTA
         public int Health { get => D.Health; set { D.Health = value; } }
         public int MaxHealth { get => D.MaxHealth; set { D.MaxHealth = value; } }
         public bool IsDead => Data == null || D.Health <= (D.IsPed ? 100 : 0);
-        public bool IsAlive => !IsDead;
         public bool IsPersistent { get => D.Persistent; set { D.Persistent = value; } }
         public bool IsInvincible { get => D.Invincible; set { D.Invincible = value; } }
         public bool IsVisible { get => D.Visible; set { D.Visible = value; } }
@@ -100,12 +99,9 @@ namespace GTA
             Data.Seats[(int)seat] = ped.Handle;
             return new Ped(ped.Handle);
         }
-
-        public Ped Driver => Data.Seats.TryGetValue(-1, out var h) ? new Ped(h) : null;
-        public Ped[] Passengers => Data.Seats.Where(s => s.Key >= 0).Select(s => new Ped(s.Value)).ToArray();
     }
 
-    public enum VehicleSeat { None = -3, Any = -2, Driver = -1, Passenger = 0, LeftRear = 1, RightRear = 2 }
+    public enum VehicleSeat { Driver = -1 }
 
     public sealed class TaskInvoker
     {
@@ -131,19 +127,13 @@ namespace GTA
         ModelInfo Info => GameWorld.Models.TryGetValue(Hash, out var m) ? m : null;
         bool Is(params string[] kinds) => Info != null && kinds.Contains(Info.Kind);
 
-        public bool IsValid => Info != null;
         public bool IsInCdImage => Info != null;
         public bool IsLoaded => Info != null;
         public bool IsPed => Is("ped");
         public bool IsVehicle => Is("car", "bike", "boat", "heli", "plane", "train");
-        public bool IsBoat => Is("boat");
         public bool IsBike => Is("bike");
-        public bool IsHelicopter => Is("heli");
-        public bool IsPlane => Is("plane");
-        public bool IsTrain => Is("train");
 
         public bool Request(int timeout) => Info != null;
-        public void Request() { }
         public void MarkAsNoLongerNeeded() { }
 
         public override string ToString() => Info?.Name ?? "0x" + Hash.ToString("X8");

@@ -26,7 +26,6 @@ namespace GTA.Math
         public static Vector3 WorldUp => new Vector3(0f, 0f, 1f);
 
         public float Length() => (float)System.Math.Sqrt(X * X + Y * Y + Z * Z);
-        public float LengthSquared() => X * X + Y * Y + Z * Z;
 
         public void Normalize()
         {
@@ -35,10 +34,7 @@ namespace GTA.Math
             X /= length; Y /= length; Z /= length;
         }
 
-        public Vector3 Normalized { get { var v = this; v.Normalize(); return v; } }
-
         public float DistanceTo(Vector3 position) => (position - this).Length();
-        public float DistanceTo2D(Vector3 position) => (float)System.Math.Sqrt((position.X - X) * (position.X - X) + (position.Y - Y) * (position.Y - Y));
 
         /// <summary>A point at the given distance from this one in a random horizontal direction.</summary>
         public Vector3 Around(float distance)
@@ -46,8 +42,6 @@ namespace GTA.Math
             double angle = Shared.Random.NextDouble() * 2.0 * System.Math.PI;
             return this + new Vector3((float)System.Math.Cos(angle) * distance, (float)System.Math.Sin(angle) * distance, 0f);
         }
-
-        public static float Dot(Vector3 a, Vector3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.X - b.X, a.Y - b.Y, a.Z - b.Z);

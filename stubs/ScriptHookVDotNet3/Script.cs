@@ -13,12 +13,10 @@ namespace GTA
 
         public event EventHandler Tick;
         public event KeyEventHandler KeyDown;
-        public event KeyEventHandler KeyUp;
         public event EventHandler Aborted;
 
         internal void RaiseTick() => Tick?.Invoke(this, EventArgs.Empty);
         internal void RaiseKeyDown(KeyEventArgs e) => KeyDown?.Invoke(this, e);
-        internal void RaiseKeyUp(KeyEventArgs e) => KeyUp?.Invoke(this, e);
         internal void RaiseAborted() => Aborted?.Invoke(this, EventArgs.Empty);
     }
 

@@ -11,8 +11,7 @@ namespace GTA.UI
 
     public static class Notification
     {
-        public static int Show(string message, bool blinking = false) { Console.WriteLine("[notification] " + message); return 0; }
-        public static int PostTicker(string message, bool isImportant, bool cacheMessage = true) => Show(message, isImportant);
+        public static int PostTicker(string message, bool isImportant, bool cacheMessage = true) { Console.WriteLine("[notification] " + message); return 0; }
     }
 
     public sealed class TextElement

@@ -146,7 +146,7 @@ namespace GTA
                     else
                     {
                         e.Rotation = new Vector3(0f, 0f, (float)(System.Math.Atan2(-offset.X, offset.Y) * 180 / System.Math.PI));
-                        e.Velocity = offset.Normalized * e.Speed * e.MoveBlend;
+                        e.Velocity = offset * (e.Speed * e.MoveBlend / offset.Length());
                     }
                 }
                 if (e.Vehicle != 0)
