@@ -39,7 +39,7 @@ namespace CodeWalker.GameFiles
 
     public static class ResourceBuilder
     {
-        public static byte[] Compress(byte[] data)
+        internal static byte[] Compress(byte[] data)
         {
             var ms = new MemoryStream();
             using (var ds = new DeflateStream(ms, CompressionLevel.Optimal, true)) ds.Write(data, 0, data.Length);

@@ -79,7 +79,6 @@ namespace CodeWalker.GameFiles
         public List<RpfEntry> AllEntries;
         public List<RpfFile> Children;
         public Exception LastException;
-        public string LastError;
 
         public RpfFile(string fpath, string relpath)
         {
@@ -114,8 +113,7 @@ namespace CodeWalker.GameFiles
             catch (Exception ex)
             {
                 LastException = ex;
-                LastError = Path + ": " + ex.Message;
-                errorLog?.Invoke(LastError);
+                errorLog?.Invoke(Path + ": " + ex.Message);
             }
         }
 
