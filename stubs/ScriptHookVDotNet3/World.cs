@@ -53,7 +53,6 @@ namespace GTA
         internal static bool Blackout;
         internal static int WantedLevel;
         internal static Camera RenderingCamera;
-        static double clock;
         static readonly HashSet<System.Windows.Forms.Keys> pressed = new HashSet<System.Windows.Forms.Keys>();
 
         static readonly HashSet<System.Windows.Forms.Keys> held = new HashSet<System.Windows.Forms.Keys>();
@@ -132,9 +131,7 @@ namespace GTA
             float dt = ms / 1000f;
             if (!ClockPaused)
             {
-                clock += ms * 60000.0 / MillisecondsPerGameMinute;
-                TimeOfDay = TimeSpan.FromMilliseconds((TimeOfDay.TotalMilliseconds + clock) % 86400000.0);
-                clock = 0;
+                TimeOfDay = TimeSpan.FromMilliseconds((TimeOfDay.TotalMilliseconds + ms * 60000.0 / MillisecondsPerGameMinute) % 86400000.0);
             }
             foreach (var e in Entities.Values.ToList())
             {
