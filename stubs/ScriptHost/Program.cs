@@ -21,6 +21,8 @@ static class Program
 
     // libuser32.so keeps the held keys that GetAsyncKeyState reports.
     [DllImport("user32.dll")] static extern void SetKeyHeld(int virtualKey, int held);
+    // libxinput1_4.so keeps the pad that XInputGetState reports.
+    [DllImport("xinput1_4.dll")] static extern void SetPadState(int connected, int buttons, int leftX, int leftY, int rightX, int rightY);
 
     static readonly List<Running> scripts = new List<Running>();
 
@@ -74,11 +76,24 @@ static class Program
     {
         if (line.Length == 0) return;
         if (line == "world") { Console.WriteLine(GameWorld.Describe()); return; }
+        if (line.StartsWith("pad ")) { Pad(line.Substring(4).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)); return; }
         bool hold = line[0] == '+', release = line[0] == '-';
         if (!Enum.TryParse(hold || release ? line.Substring(1) : line, true, out Keys key)) { Console.WriteLine("[host] unknown key " + line); return; }
         if (hold || release) { SetKeyHeld((int)key, hold ? 1 : 0); GameWorld.Hold(key, hold); if (release) return; }
         GameWorld.Press(key);
         foreach (var r in scripts.ToList()) Run(r, () => r.Script.RaiseKeyDown(new KeyEventArgs(key)));
+    }
+
+    /// <summary>"pad A+X 0 0 0 20000" plugs in pad 0 with these buttons (or -) and sticks (XInput shorts, y up); "pad off" unplugs it.</summary>
+    static void Pad(string[] words)
+    {
+        if (words.Length == 1 && words[0] == "off") { SetPadState(0, 0, 0, 0, 0, 0); return; }
+        var names = new[] { "A", "B", "X", "Y" };
+        var sticks = new short[4];
+        var pressed = words.Length == 5 && words[0] != "-" ? words[0].Split('+') : new string[0];
+        if (words.Length != 5 || pressed.Any(b => !names.Contains(b)) || !Enumerable.Range(0, 4).All(i => short.TryParse(words[i + 1], out sticks[i])))
+        { Console.WriteLine("[host] unknown pad line pad " + string.Join(" ", words)); return; }
+        SetPadState(1, pressed.Aggregate(0, (bits, b) => bits | 0x1000 << Array.IndexOf(names, b)), sticks[0], sticks[1], sticks[2], sticks[3]);
     }
 
     static void Run(Running r, Action action)

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Prepares a game folder for the script host and starts it there: run.sh <game folder> [file for scripts/ ...]
-# The game folder gets Mono's binary as GTA5, the host and ScriptHookVDotNet3.dll; the files given and libuser32.so go to scripts/.
+# The game folder gets Mono's binary as GTA5, the host and ScriptHookVDotNet3.dll; the files given, libuser32.so and libxinput1_4.so go to scripts/.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 game=$(mkdir -p "$1" && cd "$1" && pwd)
@@ -10,5 +10,6 @@ for f in "$@"; do cp "$f" "$game/scripts/"; done
 cp -L "$(command -v mono)" "$game/GTA5"
 cp "$here/bin/${CONFIGURATION:-Debug}/net48/ScriptHost.exe" "$here/bin/${CONFIGURATION:-Debug}/net48/ScriptHookVDotNet3.dll" "$game/"
 gcc -shared -fPIC -o "$game/scripts/libuser32.so" "$here/../user32/user32.c"
+gcc -shared -fPIC -o "$game/scripts/libxinput1_4.so" "$here/../xinput1_4/xinput1_4.c"
 cd "$game"
 LD_LIBRARY_PATH="$game/scripts" exec ./GTA5 ScriptHost.exe

@@ -1,4 +1,4 @@
-/* Stand-in for the user32.dll calls of the game scripts: this process has the focus, and keys are held as the host says. */
+/* Stand-in for the user32.dll calls of the game scripts: this process has the focus, keys are held as the host says, and no raw-input device is attached. */
 #include <stdint.h>
 #include <unistd.h>
 
@@ -20,4 +20,10 @@ int16_t GetAsyncKeyState(int virtual_key)
 void SetKeyHeld(int virtual_key, int down)
 {
     if (virtual_key >= 0 && virtual_key < 256) held[virtual_key] = down ? 1 : 0;
+}
+
+uint32_t GetRawInputDeviceList(void *devices, uint32_t *count, uint32_t size)
+{
+    *count = 0;
+    return 0;
 }

@@ -216,6 +216,14 @@ namespace Scripts.Tests
             using (var host = new Host(game, World.Built("008_simulator/src/GtaDrone", "GtaDrone.dll"), World.Built("008_simulator/src/GtaDrone", "GtaDrone.json")))
             {
                 Assert.True(host.Until(() => { try { return Rpc("ping")["ok"].Equals(true); } catch (SocketException) { return false; } }, 20), host.Output);
+                using (var client = new TcpClient("127.0.0.1", 41451))
+                {
+                    var unfinished = Encoding.UTF8.GetBytes("{\"method\":\"ping\"}");
+                    client.GetStream().Write(unfinished, 0, unfinished.Length);
+                    client.Client.Shutdown(SocketShutdown.Send);
+                    Assert.Equal(0, client.GetStream().Read(new byte[16], 0, 16));
+                }
+                Assert.Equal(true, Rpc("ping")["ok"]);
                 Assert.Equal("landed", Result("spawn")["landed_state"]);
                 Assert.Equal("Call enableApiControl(true) first", Rpc("armDisarm", new { arm = true })["error"]);
                 Result("enableApiControl", new { enabled = true });
@@ -231,6 +239,35 @@ namespace Scripts.Tests
                 Assert.Equal("succeeded", Wait(host, (string)Result("landAsync")["task_id"]));
                 var landed = Result("getMultirotorState");
                 Assert.Equal(("landed", false), ((string)landed["landed_state"], (bool)landed["armed"]));
+            }
+        }
+
+        static double Number(Dictionary<string, object> state, string key, string axis) => Convert.ToDouble(((Dictionary<string, object>)state[key])[axis]);
+
+        [Fact]
+        public void PadSticksFlyThePilotedDrone()
+        {
+            var game = World.GameFolder("rcmavic heli 15 0.5");
+            using (var host = new Host(game, World.Built("008_simulator/src/GtaDrone", "GtaDrone.dll"), World.Built("008_simulator/src/GtaDrone", "GtaDrone.json")))
+            {
+                Assert.True(host.Until(() => { try { return Rpc("ping")["ok"].Equals(true); } catch (SocketException) { return false; } }, 20), host.Output);
+                Result("spawn");
+                host.Type("+W");
+                Assert.True(host.Until(() => Convert.ToDouble(Result("getMultirotorState")["player_distance"]) < 2.5, 10));
+                host.Type("-W");
+                host.Type("F");
+                host.Type("pad - 0 0 0 0");
+                Assert.True(host.Until(() => (bool)((Dictionary<string, object>)Result("getMultirotorState")["controller"])["connected"], 10), host.Output);
+                host.Type("pad A 0 0 0 0");
+                Assert.True(host.Until(() => (string)Result("getMultirotorState")["landed_state"] == "hover", 20), host.Output);
+
+                double start = Number(Result("getMultirotorState"), "gta_position", "y");
+                host.Type("pad - 0 0 0 20000");
+                Assert.True(host.Until(() => Number(Result("getMultirotorState"), "gta_position", "y") > start + 2, 10));
+                var state = Result("getMultirotorState");
+                var controller = (Dictionary<string, object>)state["controller"];
+                Assert.Equal(("XInput / Steam Input", true, true), ((string)controller["source"], (bool)controller["active"], (bool)state["piloting"]));
+                Assert.Equal(0.61, Number(controller, "right", "y"), 2);
             }
         }
     }

@@ -80,7 +80,7 @@ public sealed class GameRpcServer : IDisposable {
                     }
                 }
             }
-        } catch (Exception error) when (error is IOException || error is SocketException || error is ArgumentException || error is InvalidOperationException) {
+        } catch (Exception error) when (error is IOException || error is InvalidDataException || error is SocketException || error is ArgumentException || error is InvalidOperationException) {
             // One malformed request must not stop the game-thread bridge.
         } finally {
             client.Close();
