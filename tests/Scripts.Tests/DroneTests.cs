@@ -202,6 +202,15 @@ namespace Scripts.Tests
             return (Dictionary<string, object>)answer["result"];
         }
 
+        /// <summary>The host with GtaDrone in a new game folder, once its RPC port answers.</summary>
+        static Host DroneHost()
+        {
+            var host = new Host(World.GameFolder("rcmavic heli 15 0.5"), World.Built("008_simulator/src/GtaDrone", "GtaDrone.dll"), World.Built("008_simulator/src/GtaDrone", "GtaDrone.json"));
+            try { Assert.True(host.Until(() => { try { return Rpc("ping")["ok"].Equals(true); } catch (SocketException) { return false; } }, 20), host.Output); }
+            catch { host.Dispose(); throw; }
+            return host;
+        }
+
         static string Wait(Host host, string task)
         {
             string status = "running";
@@ -212,10 +221,8 @@ namespace Scripts.Tests
         [Fact]
         public void DroneSpawnsArmsTakesOffAndLandsOverRpc()
         {
-            var game = World.GameFolder("rcmavic heli 15 0.5");
-            using (var host = new Host(game, World.Built("008_simulator/src/GtaDrone", "GtaDrone.dll"), World.Built("008_simulator/src/GtaDrone", "GtaDrone.json")))
+            using (var host = DroneHost())
             {
-                Assert.True(host.Until(() => { try { return Rpc("ping")["ok"].Equals(true); } catch (SocketException) { return false; } }, 20), host.Output);
                 using (var client = new TcpClient("127.0.0.1", 41451))
                 {
                     var unfinished = Encoding.UTF8.GetBytes("{\"method\":\"ping\"}");
@@ -247,10 +254,8 @@ namespace Scripts.Tests
         [Fact]
         public void PadSticksFlyThePilotedDrone()
         {
-            var game = World.GameFolder("rcmavic heli 15 0.5");
-            using (var host = new Host(game, World.Built("008_simulator/src/GtaDrone", "GtaDrone.dll"), World.Built("008_simulator/src/GtaDrone", "GtaDrone.json")))
+            using (var host = DroneHost())
             {
-                Assert.True(host.Until(() => { try { return Rpc("ping")["ok"].Equals(true); } catch (SocketException) { return false; } }, 20), host.Output);
                 Result("spawn");
                 host.Type("+W");
                 Assert.True(host.Until(() => Convert.ToDouble(Result("getMultirotorState")["player_distance"]) < 2.5, 10));
