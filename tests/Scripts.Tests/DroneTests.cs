@@ -275,5 +275,26 @@ namespace Scripts.Tests
                 Assert.Equal(0.61, Number(controller, "right", "y"), 2);
             }
         }
+
+        static int Frame() => Convert.ToInt32(((Dictionary<string, object>)Result("getMultirotorState")["sensors"])["frame"]);
+
+        [Fact]
+        public void SensorPluginCountsFramesOnlyWhileSensorsAreEnabled()
+        {
+            using (var host = DroneHost())
+            {
+                Result("spawn");
+                var sensors = Result("enableSensors", new { enabled = true });
+                Assert.Equal((true, true, ""), ((bool)sensors["loaded"], (bool)sensors["active"], (string)sensors["error"]));
+                Assert.Equal("first_person", Result("getMultirotorState")["camera_mode"]);
+                int first = Frame();
+                Assert.True(host.Until(() => Frame() >= first + 3, 10), host.Output);
+
+                Result("enableSensors", new { enabled = false });
+                int stopped = Frame();
+                Thread.Sleep(1000);
+                Assert.Equal(stopped, Frame());
+            }
+        }
     }
 }
