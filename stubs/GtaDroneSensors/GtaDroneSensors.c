@@ -15,7 +15,6 @@ static uint32_t next_frame;
 
 int gd_set_scene(const Scene *scene)
 {
-    if (scene->fps < 1) return 1;
     if (!scene->active) { capturing = 0; return 0; }
     if (!capturing || (int32_t)(scene->game_time - next_frame) >= 0) {
         frames++;
