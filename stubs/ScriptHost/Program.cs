@@ -90,7 +90,7 @@ static class Program
         if (words.Length == 1 && words[0] == "off") { SetPadState(0, 0, 0, 0, 0, 0); return; }
         var names = new[] { "A", "B", "X", "Y" };
         var sticks = new short[4];
-        var pressed = words.Length == 5 && words[0] != "-" ? words[0].Split('+') : new string[0];
+        var pressed = words[0] != "-" ? words[0].Split('+') : new string[0];
         if (words.Length != 5 || pressed.Any(b => !names.Contains(b)) || !Enumerable.Range(0, 4).All(i => short.TryParse(words[i + 1], out sticks[i])))
         { Console.WriteLine("[host] unknown pad line pad " + string.Join(" ", words)); return; }
         SetPadState(1, pressed.Aggregate(0, (bits, b) => bits | 0x1000 << Array.IndexOf(names, b)), sticks[0], sticks[1], sticks[2], sticks[3]);
