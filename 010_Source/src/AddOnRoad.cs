@@ -139,6 +139,7 @@ public class AddonToRoad : Script
     // ============================================================
     private bool _updateCheckedThisSession = false;
     private bool _pendingUpdateNotify = false;
+    private bool _pendingUpdateFailed = false;
     private string _remoteVersion = "";
 
     private const int DeadDespawnMinMs = 20000; // 20s
@@ -522,18 +523,18 @@ public class AddonToRoad : Script
                 $"Enabled={_s.Enabled}",
                 "",
                 "[Spawn]",
-                $"SpawnChance={_s.SpawnChance}",
+                $"SpawnChance={_s.SpawnChance.ToString(CultureInfo.InvariantCulture)}",
                 $"SpawnIntervalMs={_s.SpawnIntervalMs}",
                 $"MaxSpawned={_s.MaxSpawned}",
-                $"SpawnRadiusMin={_s.SpawnRadiusMin}",
-                $"SpawnRadiusMax={_s.SpawnRadiusMax}",
-                $"DespawnDistance={_s.DespawnDistance}",
+                $"SpawnRadiusMin={_s.SpawnRadiusMin.ToString(CultureInfo.InvariantCulture)}",
+                $"SpawnRadiusMax={_s.SpawnRadiusMax.ToString(CultureInfo.InvariantCulture)}",
+                $"DespawnDistance={_s.DespawnDistance.ToString(CultureInfo.InvariantCulture)}",
                 "",
                 "[Behavior]",
-                $"Speed={_s.Speed}",
+                $"Speed={_s.Speed.ToString(CultureInfo.InvariantCulture)}",
                 $"RandomSpeedEnabled={_s.RandomSpeedEnabled}",
-                $"MinSpeed={_s.MinSpeed}",
-                $"MaxSpeed={_s.MaxSpeed}",
+                $"MinSpeed={_s.MinSpeed.ToString(CultureInfo.InvariantCulture)}",
+                $"MaxSpeed={_s.MaxSpeed.ToString(CultureInfo.InvariantCulture)}",
                 $"DrivingStyleRaw={_s.DrivingStyleRaw}",
                 $"RandomDrivingPreset={_s.RandomDrivingPreset}",
                 "",
@@ -544,11 +545,11 @@ public class AddonToRoad : Script
                 $"VisualModsMax={_s.VisualModsMax}",
                 $"RandomPaint={_s.RandomPaint}",
                 $"RandomNeon={_s.RandomNeon}",
-                $"NeonOnChance={_s.NeonOnChance}",
+                $"NeonOnChance={_s.NeonOnChance.ToString(CultureInfo.InvariantCulture)}",
                 "",
                 "[Passenger]",
                 $"Enabled={_s.PassengerEnabled}",
-                $"PassengerChance={_s.PassengerChance}",
+                $"PassengerChance={_s.PassengerChance.ToString(CultureInfo.InvariantCulture)}",
                 "",
                 "[Tracker]",
                 $"Enabled={_s.TrackerEnabled}",
@@ -603,8 +604,8 @@ public class AddonToRoad : Script
         if (_s.BlockEmergency && vehType == 18) return true;    // Emergency
         if (_s.BlockMilitary && vehType == 19) return true;     // Military
         if (_s.BlockCommercial && vehType == 20) return true;   // Commercial
-        if (_s.BlockUtility && vehType == 21) return true;      // Utility
-        if (_s.BlockIndustrial && vehType == 22) return true;   // Industrial
+        if (_s.BlockUtility && vehType == 11) return true;      // Utility
+        if (_s.BlockIndustrial && vehType == 10) return true;   // Industrial
 
         return false;
     }
@@ -1213,8 +1214,8 @@ public class AddonToRoad : Script
     {
         try
         {
-            // 4 = "Darkest" (legal smoked / limo in GTA V uses 0..6; 3/4 are darkest stock tints)
-            Function.Call(Hash.SET_VEHICLE_WINDOW_TINT, veh.Handle, 4);
+            // 1 = "Pure Black", the darkest (GTA V tints 0..6: none, pure black, dark smoke, light smoke, stock, limo, green)
+            Function.Call(Hash.SET_VEHICLE_WINDOW_TINT, veh.Handle, 1);
         }
         catch { }
     }
@@ -1443,7 +1444,8 @@ public class AddonToRoad : Script
         }
         catch
         {
-            Notification.PostTicker("Update check failed", false, true);
+            // shown on the next game tick: natives may only be called from the script thread
+            _pendingUpdateFailed = true;
         }
     }
 
@@ -1491,6 +1493,11 @@ public class AddonToRoad : Script
         {
             _pendingUpdateNotify = false;
             Notification.PostTicker("~y~Addon To Road~s~~n~~g~New version available!~n~~s~Latest: " + _remoteVersion + " | You: " + CURRENT_VERSION, false, true);
+        }
+        if (_pendingUpdateFailed)
+        {
+            _pendingUpdateFailed = false;
+            Notification.PostTicker("Update check failed", false, true);
         }
 
         int now = unchecked((int)Game.GameTime);

@@ -2,20 +2,22 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using LemonUI.Menus;
 using Xunit;
 
 namespace Scripts.Tests
 {
     public class TrafficTests
     {
-        static readonly string[] Models = { "adder car 7 4", "zentorno car 7 4", "dinghy boat 14 4", "firetruk car 18 6", "a_m_y_hipster_01 ped 0 1" };
+        static readonly string[] Models = { "adder car 7 4", "zentorno car 7 4", "dinghy boat 14 4", "firetruk car 18 6", "utillitruck car 11 6", "a_m_y_hipster_01 ped 0 1" };
 
         /// <summary>A game folder with the scanner's model list and the script's settings, under the names the scripts build.</summary>
         static string Game(bool started, string settings)
         {
             var dir = started ? World.Start(Models) : World.GameFolder(Models);
-            File.WriteAllLines(Path.Combine(dir, @"scripts\AddonToRoad.ini"), new[] { "[Vehicles]", "Models=adder,zentorno,dinghy,firetruk,nosuchcar" });
+            File.WriteAllLines(Path.Combine(dir, @"scripts\AddonToRoad.ini"), new[] { "[Vehicles]", "Models=adder,zentorno,dinghy,firetruk,utillitruck,nosuchcar" });
             File.WriteAllText(Path.Combine(dir, @"scripts\AddonToRoad\Setting.ini"), settings);
             File.WriteAllLines(Path.Combine(dir, @"scripts\AddonToRoad\NoSpawnArea.ini"), new[] { "[East]", "25,-100", "300,-100", "300,100", "25,100" });
             return dir;
@@ -46,6 +48,18 @@ namespace Scripts.Tests
             var reread = new AddonToRoad().GetSettingsCopy();
             Assert.Equal((90f, 100f, 1f, 2, 85, "DEXTERxx"), (reread.SpawnRadiusMin, reread.SpawnRadiusMax, reread.SpawnChance, reread.TrackerMode, reread.TrackerBlipColor, reread.PlatePatternsCsv));
             Assert.Contains("SpawnRadiusMax=100", File.ReadAllText(Path.Combine(dir, @"scripts\AddonToRoad\Setting.ini")));
+        }
+
+        [Fact]
+        public void MenuBuiltBeforeTheCoreShowsTheCoresSettingsOnceBound()
+        {
+            Game(true, Fast);
+            typeof(AddonToRoad).GetProperty("Instance").SetValue(null, null);
+            var menu = new AddonToRoadMenu();
+            new AddonToRoad();
+            menu.RaiseTick();
+            var main = (NativeMenu)typeof(AddonToRoadMenu).GetField("mainMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(menu);
+            Assert.Equal(3, main.Items.OfType<NativeListItem<int>>().Single(i => i.Title == "MaxSpawned").SelectedItem);
         }
 
         /// <summary>The vehicles of one world print: handle, model, x, y and plate.</summary>
@@ -91,20 +105,20 @@ namespace Scripts.Tests
                 Assert.True(host.Until(() => host.Output.Contains("started AddonToRoadMenu"), 20), host.Output);
                 void Keys(params string[] keys) { foreach (var k in keys) { host.Type(k); Thread.Sleep(150); } }
                 Keys("F6", "Down", "Down", "Down", "Right");
-                Assert.True(host.Until(() => host.Output.Contains("MaxSpawned < 5 >"), 5), host.Output);
+                Assert.True(host.Until(() => host.Output.Contains("MaxSpawned < 4 >"), 5), host.Output);
                 Assert.Contains("Thanks for Buy: Free Edition", host.Output);
                 Keys("Up", "Up", "Up", "Up", "Return", "Down", "Down", "Down", "Return", "Down", "Return");
-                Assert.True(host.Until(() => host.Output.Contains("Exported valid models to INI~n~(4 models)"), 5), host.Output);
-                Assert.Contains("Validation complete~n~Valid: 4 | Invalid: 1", host.Output);
+                Assert.True(host.Until(() => host.Output.Contains("Exported valid models to INI~n~(5 models)"), 5), host.Output);
+                Assert.Contains("Validation complete~n~Valid: 5 | Invalid: 1", host.Output);
                 Assert.Contains("Active vehicles: 0", host.Output);
                 Keys("Back", "Up", "Up", "Up", "Up", "Up", "Up", "Return", "Down", "Return");
                 Assert.True(host.Until(() => host.Output.Contains("[x] CALM CITY TRAFFIC"), 5), host.Output);
                 Keys("F6");
             }
             var settings = File.ReadAllText(Path.Combine(game, @"scripts\AddonToRoad\Setting.ini"));
-            Assert.Contains("MaxSpawned=5", settings);
+            Assert.Contains("MaxSpawned=4", settings);
             Assert.Contains("DrivingStyleRaw=524419", settings);
-            Assert.Contains("Models=adder,zentorno,dinghy,firetruk", File.ReadAllText(Path.Combine(game, @"scripts\AddonToRoad.ini")));
+            Assert.Contains("Models=adder,zentorno,dinghy,firetruk,utillitruck", File.ReadAllText(Path.Combine(game, @"scripts\AddonToRoad.ini")));
             Assert.True(File.Exists(Path.Combine(game, @"scripts\AddonToRoad\Hotkey.ini")));
         }
     }

@@ -49,9 +49,9 @@ namespace Scripts.Tests
             var script = new RaltaTra();
             void Tick() => typeof(Script).GetMethod("RaiseTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(script, null);
 
-            // Without the zombie mod nothing happens until it is tried again five seconds later.
+            // Without the zombie mod nothing happens but the logged failure until it is tried again five seconds later.
             Tick();
-            Assert.False(File.Exists("RaltaTra.log"));
+            Assert.Contains("FileNotFoundException", File.ReadAllText("RaltaTra.log"));
             File.Copy(World.Built("stubs/ZombiesMod", "ZombiesMod.dll"), Path.Combine(dir, "scripts", "ZombiesMod.dll"));
             var mod = Assembly.LoadFrom(Path.Combine(dir, "scripts", "ZombiesMod.dll"));
             var zombies = (System.Collections.IList)mod.GetType("ZombiesMod.Scripts.ZombieCreator").GetField("Zombies", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -86,6 +86,16 @@ namespace Scripts.Tests
             Assert.Equal(2, zombies.Count);
 
             int player(object z) => ((Ped)z.GetType().GetProperty("Target").GetValue(z)).Handle;
+        }
+
+        [Fact]
+        public void ArenaExampleSpawnsItsActorsOnceWhenTheZombieModelsAreMissing()
+        {
+            World.Start("a_m_y_hipster_01 ped 0 1");
+            var example = (Script)Activator.CreateInstance(Assembly.LoadFrom(World.Built("006_zombieai/src/tooling/zombie-ai/example", "ZallaDex.Example.dll")).GetType("ArenaExample"));
+            for (int i = 0; i < 3; i++) example.RaiseTick();
+            Assert.Single(File.ReadAllLines("SelranixZombie-actors.tsv"));
+            Assert.Equal(2, GameWorld.Entities.Count);
         }
 
         [Fact]

@@ -36,7 +36,7 @@ public class ArchiveToolsTests
         Assert.Equal(1, missing);
         Assert.Contains("Usage: -i <rpf> -o <out>", usage);
         Assert.Equal(3, bad);
-        Assert.StartsWith("[INFO] Extracting plain.rpf...", error);
+        Assert.DoesNotContain("[INFO] Extracting", error);
         Assert.Contains("ERROR:", error);
     }
 

@@ -23,11 +23,12 @@ namespace CustomRpfExtractor {
 				if (File.Exists(keyPath)) {
 					CodeWalker.GameFiles.GTA5Keys.PC_AES_KEY = File.ReadAllBytes(keyPath);
 				} else {
-					try { CodeWalker.GameFiles.GTA5Keys.LoadFromPath(".", null); } catch { }
+					try { CodeWalker.GameFiles.GTA5Keys.LoadFromPath(".", null); } catch (Exception ex) { Console.WriteLine($"[WARN] Keys not loaded, only unencrypted archives can be read: {ex.Message}"); }
 				}
 
 				RpfFile rpf = new RpfFile(rpfPath, rpfPath);
 				rpf.ScanStructure(null, null);
+				if (rpf.LastException != null) throw rpf.LastException;
 
 				Console.WriteLine($"[INFO] Extracting {rpfPath}...");
 				ExtractDirectory(rpf.Root, outPath);

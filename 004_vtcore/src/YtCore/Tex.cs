@@ -70,7 +70,7 @@ internal static class Tex
     public static int Stride(TextureFormat f, int w, int h)
     {
         return IsBlock(f)
-            ? Math.Max(1, (w + 3) / 4) * Math.Max(1, (h + 3) / 4) * BlockBytes(f) / Math.Max(1, h)
+            ? Math.Max(1, (w + 3) / 4) * BlockBytes(f)
             : w * PixelBytes(f);
     }
 

@@ -280,6 +280,7 @@ internal static class Scene {
     if (a.Drawables.Count > 0) {
       var w = new Writer();
       var names = new JsonArray();
+      FallbackShaders = null;                               // a failed earlier call may have left it set
       foreach (var (attach, dr) in a.Drawables) {
         names.Add(attach);
         AddDrawable(w, dr, attach, null, null);

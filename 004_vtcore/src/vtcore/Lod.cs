@@ -71,7 +71,7 @@ namespace VtCore
             {
                 string file = n?["file"]?.GetValue<string>() ?? "";
                 if (string.IsNullOrWhiteSpace(file) || file.IndexOfAny(new[] { '/', '\\' }) >= 0
-                    || (!file.EndsWith(".ydr") && !file.EndsWith(".ydd")))
+                    || (!file.EndsWith(".ydr", StringComparison.OrdinalIgnoreCase) && !file.EndsWith(".ydd", StringComparison.OrdinalIgnoreCase)))
                     throw new VtException("Ungültiger Dateiname.");
                 var t = new Target { File = file.ToLowerInvariant() };
                 foreach (var d in n?["drawables"] as JsonArray ?? new JsonArray())

@@ -56,6 +56,6 @@ public sealed class RaltaTra : Script
             }
             known.RemoveWhere(handle=>!current.Contains(handle));
         }
-        catch(Exception ex){if(DateTime.UtcNow>=retry){Log(ex.ToString());retry=DateTime.UtcNow.AddSeconds(5);}}
+        catch(Exception ex){if(!ready||DateTime.UtcNow>=retry){Log(ex.ToString());retry=DateTime.UtcNow.AddSeconds(5);}}
     }
 }

@@ -124,6 +124,9 @@ public class AddonToRoadMenu : Script
             {
                 _coreBound = true;
                 BuildSettingsFromCore();
+                // The settings were replaced: build the menus again on them.
+                BuildMenus();
+                foreach (var menu in new[] { mainMenu, drivingStyleMenu, modelsMenu, modelListMenu, validModelsMenu, invalidModelsMenu, trackerMenu }) pool.Add(menu);
                 RebuildModelList();
                 RefreshLiveStats(force: true);
             }
@@ -1093,7 +1096,7 @@ public class AddonToRoadMenu : Script
         }
         else
         {
-            neonChanceItem.Enabled = true;
+            neonChanceItem.Enabled = s.FullCustom;
             neonChanceItem.Description = "Neon ON chance (%)";
         }
     }
@@ -1295,13 +1298,10 @@ public class AddonToRoadMenu : Script
             onChanged(setting.Value);
         };
 
+        // The list item steps itself on Left/Right and raises ItemChanged; the arrow only keeps it on the setting's value.
         arrowHandlers[item] = key =>
         {
-            if (key == Keys.Left) setting.SetValue(setting.Options[Math.Max(0, setting.Index - 1)]);
-            else setting.SetValue(setting.Options[Math.Min(setting.Options.Length - 1, setting.Index + 1)]);
-
             item.SelectedItem = setting.Value;
-            onChanged(setting.Value);
         };
 
         menu.Add(item);

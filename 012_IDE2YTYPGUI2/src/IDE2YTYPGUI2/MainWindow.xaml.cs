@@ -2,6 +2,7 @@ using Ookii.Dialogs.Wpf;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -49,6 +50,12 @@ namespace IDE2YTYPGUI2
                 txtIDEFolder.Focus();
                 return;
             }
+            else if (!Directory.Exists(ideFolder))
+            {
+                MessageBox.Show("IDE directory not found");
+                txtIDEFolder.Focus();
+                return;
+            }
             else
             {
                 archivosIDE = Directory.GetFiles(ideFolder, "*.ide", SearchOption.TopDirectoryOnly);
@@ -63,6 +70,12 @@ namespace IDE2YTYPGUI2
             if (outputFolder == "")
             {
                 MessageBox.Show("No Output directory selected");
+                return;
+            }
+
+            if (!float.TryParse(txtLodDist.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out _) || !float.TryParse(txtTextDist.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+            {
+                MessageBox.Show("lodDist and HD texture distance must be numbers, e.g. 100.5");
                 return;
             }
 
@@ -216,9 +229,9 @@ namespace IDE2YTYPGUI2
                     archl._BaseArchetypeDef.flags = 12582912;
                     archl._BaseArchetypeDef.name = JenkHash.GenHash(g.ModeloNom);
                     archl._BaseArchetypeDef.textureDictionary = JenkHash.GenHash(g.TxdName);
-                    archl._BaseArchetypeDef.lodDist = float.Parse(AppWindow.txtLodDist.Text);
+                    archl._BaseArchetypeDef.lodDist = float.Parse(AppWindow.txtLodDist.Text, CultureInfo.InvariantCulture);
                     archl._BaseArchetypeDef.assetName = JenkHash.GenHash(g.ModeloNom);
-                    archl._BaseArchetypeDef.hdTextureDist = float.Parse(AppWindow.txtTextDist.Text);
+                    archl._BaseArchetypeDef.hdTextureDist = float.Parse(AppWindow.txtTextDist.Text, CultureInfo.InvariantCulture);
 
                     archetypes.Add(archl);
                 }
@@ -237,7 +250,7 @@ namespace IDE2YTYPGUI2
                     archl._TimeArchetypeDef._BaseArchetypeDef.bsRadius = g.bsRadius;
 
                     archl._TimeArchetypeDef._BaseArchetypeDef.textureDictionary = JenkHash.GenHash(g.TxdName);
-                    archl._TimeArchetypeDef._BaseArchetypeDef.lodDist = float.Parse(AppWindow.txtLodDist.Text); ;
+                    archl._TimeArchetypeDef._BaseArchetypeDef.lodDist = float.Parse(AppWindow.txtLodDist.Text, CultureInfo.InvariantCulture); ;
                     archl._TimeArchetypeDef._BaseArchetypeDef.flags = 12582912;
                     archl._TimeArchetypeDef._BaseArchetypeDef.name = JenkHash.GenHash(g.ModeloNom);
 
@@ -247,13 +260,13 @@ namespace IDE2YTYPGUI2
 
 
                     archl._TimeArchetypeDef._BaseArchetypeDef.assetName = JenkHash.GenHash(g.ModeloNom);
-                    archl._TimeArchetypeDef._BaseArchetypeDef.hdTextureDist = float.Parse(AppWindow.txtTextDist.Text); ;
+                    archl._TimeArchetypeDef._BaseArchetypeDef.hdTextureDist = float.Parse(AppWindow.txtTextDist.Text, CultureInfo.InvariantCulture); ;
 
                     archetypes.Add(archl);
                 }
 
                 ytypfilexml.AllArchetypes = archetypes.ToArray();
-                ytypfilexml.NameHash = JenkHash.GenHash(ytypfile);
+                ytypfilexml.NameHash = JenkHash.GenHash(NombreYTYP);
 
                 byte[] ytypbytes = ytypfilexml.Save();
                 File.WriteAllBytes(MainWindow.AppWindow.txtOutputFolder.Text + "\\" + NombreYTYP + ".ytyp", ytypbytes);
@@ -309,7 +322,7 @@ namespace IDE2YTYPGUI2
                         BsCentreZ = ydrfile.Drawable.BoundingCenter.Z;
                         BsRadius = ydrfile.Drawable.BoundingSphereRadius;
                     }
-                    catch (FileNotFoundException)
+                    catch (Exception)
                     {
                         MainWindow.AppWindow.txtMissing.AppendText(ydrname.ToString() + "\n");
                         BbMaxX = ydrtemp.Drawable.BoundingBoxMax.X;
@@ -385,8 +398,9 @@ namespace IDE2YTYPGUI2
                         BsCentreZ = ydrfile.Drawable.BoundingCenter.Z;
                         BsRadius = ydrfile.Drawable.BoundingSphereRadius;
                     }
-                    catch (FileNotFoundException)
+                    catch (Exception)
                     {
+                        MainWindow.AppWindow.txtMissing.AppendText(ydrname.ToString() + "\n");
                         BbMaxX = ydrtemp.Drawable.BoundingBoxMax.X;
                         BbMaxY = ydrtemp.Drawable.BoundingBoxMax.Y;
                         BbMaxZ = ydrtemp.Drawable.BoundingBoxMax.Z;

@@ -33,6 +33,7 @@ public sealed class RuntimeParameters {
         if (config.keyboard_vertical_speed > 0f) defaults["keyboard_vertical_speed"] = config.keyboard_vertical_speed;
         if (config.keyboard_yaw_rate > 0f) defaults["keyboard_yaw_rate"] = config.keyboard_yaw_rate;
         var seed = new Dictionary<string, object>();
+        foreach (var item in defaults) seed[item.Key] = item.Value;   // the config's keyboard values are checked too
         foreach (var item in config.parameters ?? new Dictionary<string, float>()) {
             seed[item.Key] = item.Value;
         }

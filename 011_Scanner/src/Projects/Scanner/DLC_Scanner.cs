@@ -67,6 +67,14 @@ namespace AddonScanner
                 // VANILLA: <GameInstall>/update/update.rpf  (dlclist.xml INSIDE rpf)
                 var vanillaMounts = GetDlcListFromUpdateRpf(Path.Combine(gtaPath, "update", "update.rpf"));
 
+                // Without the vanilla list every DLC would pass for an add-on
+                if (vanillaMounts.Count == 0)
+                {
+                    Fail("update\\update.rpf not found or dlclist not readable.");
+                    Pause();
+                    return;
+                }
+
                 // MODS: <GameInstall>/mods/update/update.rpf  (dlclist.xml INSIDE rpf)
                 var modMounts = GetDlcListFromUpdateRpf(Path.Combine(gtaPath, "mods", "update", "update.rpf"));
 
@@ -298,7 +306,7 @@ namespace AddonScanner
                 var rpf = new RpfFile(rpfPath, rpfPath);
                 rpf.ScanStructure(null, null);
 
-                int before = collection.Count;
+                var found = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // this DLC's models, also those an earlier DLC added
                 bool foundAnyVehiclesMeta = false;
                 int fileReads = 0;
 
@@ -312,13 +320,14 @@ namespace AddonScanner
                     if (entry is RpfFileEntry fileEntry)
                     {
                         int fileBefore = collection.Count;
-                        string textContent = GetTextFromEntry(rpf, fileEntry);
-                        ExtractModelsFromMeta(textContent, collection);
+                        string textContent = GetTextFromEntry(rpf, fileEntry) ?? throw new InvalidDataException("vehicles.meta could not be extracted");
+                        ExtractModelsFromMeta(textContent, found);
+                        collection.UnionWith(found);
                         fileReads += (collection.Count - fileBefore);
                     }
                 }
 
-                int delta = collection.Count - before;
+                int delta = found.Count;
 
                 if (delta > 0)
                 {
@@ -357,7 +366,7 @@ namespace AddonScanner
             }
             catch
             {
-                return "";
+                return null;
             }
         }
 
@@ -373,7 +382,7 @@ namespace AddonScanner
                 if (string.IsNullOrEmpty(modelName)) continue;
 
                 // Filter sampah dasar
-                if (modelName == "player" || modelName == "null" || modelName == "none" || modelName.Contains("lod") || modelName.Length <= 1)
+                if (modelName == "player" || modelName == "null" || modelName == "none" || modelName.EndsWith("_lod") || modelName.Length <= 1)
                     continue;
 
                 collection.Add(modelName);

@@ -9,13 +9,15 @@ using GTA.Math;
 public sealed class ArenaExample : Script
 {
     readonly List<Ped> zombies = new List<Ped>();
+    bool spawned;
     public ArenaExample() { Interval = 100; Tick += Update; }
     void Update(object sender, EventArgs e)
     {
         Ped player = Game.Player.Character;
         if (!player.Exists()) return;
-        if (zombies.Count == 0)
+        if (!spawned)
         {
+            spawned = true;
             var lines = new List<string>();
             foreach (var (model, role, offset) in new[] { ("ywr_zombies", 0, new Vector3(1.5f, 0f, 0f)), ("ywr_zombies", 0, new Vector3(0f, 8f, 0f)), ("ds_riot", 1, new Vector3(-12f, 0f, 0f)), ("a_m_y_hipster_01", 0, new Vector3(0f, -4f, 0f)) })
             {
