@@ -21,9 +21,9 @@ namespace CustomRpfExtractor {
 			try {
 				string keyPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gtav_aes_key.dat");
 				if (File.Exists(keyPath)) {
-					CodeWalker.GameFiles.GTA5Keys.PC_AES_KEY = File.ReadAllBytes(keyPath);
+					GTA5Keys.PC_AES_KEY = File.ReadAllBytes(keyPath);
 				} else {
-					try { CodeWalker.GameFiles.GTA5Keys.LoadFromPath(".", null); } catch (Exception ex) { Console.WriteLine($"[WARN] Keys not loaded, only unencrypted archives can be read: {ex.Message}"); }
+					try { GTA5Keys.LoadFromPath(".", null); } catch (Exception ex) { Console.WriteLine($"[WARN] Keys not loaded, only unencrypted archives can be read: {ex.Message}"); }
 				}
 
 				RpfFile rpf = new RpfFile(rpfPath, rpfPath);
