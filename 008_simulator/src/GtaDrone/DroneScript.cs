@@ -307,7 +307,7 @@ public sealed class DroneScript : Script
     private object Dispatch(Dictionary<string, object> request)
     {
         string method = request["method"] as string;
-        Dictionary<string, object> p; object parameters2; p = request.TryGetValue("params", out parameters2) ? parameters2 as Dictionary<string, object> : new Dictionary<string, object>();
+        Dictionary<string, object> p; object rawParams; p = request.TryGetValue("params", out rawParams) ? rawParams as Dictionary<string, object> : new Dictionary<string, object>();
         if (p == null) throw new ArgumentException("params must be an object");
         if (method == "ping") return new { version = ModVersion };
         if (method == "teleportPlayerAsync") {

@@ -91,15 +91,15 @@ public static class PilotView {
     }
 
     public static Vector3 LevelRotation(Vector3 direction, Vector3 heading) {
-        double horizontal = Math.Sqrt((double)(direction.X * direction.X + direction.Y * direction.Y));
+        double horizontal = Math.Sqrt(direction.X * direction.X + direction.Y * direction.Y);
         Vector3 ahead = horizontal > 0.0001 ? direction : heading;
         if ((Math.Abs(ahead.X) + Math.Abs(ahead.Y)) < 0.0001f) {
             ahead = new Vector3(0f, 1f, 0f);
         }
         return new Vector3(
-            (float)(Math.Atan2((double)direction.Z, horizontal) * 180.0 / Math.PI),
+            (float)(Math.Atan2(direction.Z, horizontal) * 180.0 / Math.PI),
             0f,
-            (float)(Math.Atan2((double)(-ahead.X), (double)ahead.Y) * 180.0 / Math.PI));
+            (float)(Math.Atan2(-ahead.X, ahead.Y) * 180.0 / Math.PI));
     }
 
     public static Vector3 ExitProbe(Vector3 dronePosition, Vector3 forward) {
