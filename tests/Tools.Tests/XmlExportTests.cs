@@ -8,7 +8,7 @@ namespace Tools.Tests;
 
 public class XmlExportTests
 {
-    const string Project = "009_XmlExport/src/FensaVio/Tools/CodeWalker/XmlExport";
+    const string Project = "009_XmlExport/src/Tools/CodeWalker/XmlExport";
     readonly string dir = TempDir();
 
     (int Code, string Output) Batch(object batch)
