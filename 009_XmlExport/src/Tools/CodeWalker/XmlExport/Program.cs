@@ -187,8 +187,7 @@ internal static class Program
         if (inf.IndexOf('.') == inf.LastIndexOf('.'))
             return File.ReadAllBytes(xmlPath); // xml data only
 
-        var len = 4;
-        var fmt = XmlMeta.GetXMLFormat(inf, out len);
+        var fmt = XmlMeta.GetXMLFormat(inf, out var len);
         var ft = xmlPath[..^len];
         ft = Path.Combine(Path.GetDirectoryName(ft) ?? "", Path.GetFileNameWithoutExtension(ft));
         var xml = new System.Xml.XmlDocument();
