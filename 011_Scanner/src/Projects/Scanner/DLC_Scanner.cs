@@ -46,11 +46,11 @@ namespace AddonScanner
 
             Ok("GTA V Detected: " + gtaPath);
 
-            // 1) Load keys (needed for CodeWalker/ RPF debug)
+            // Load keys (needed for CodeWalker/ RPF debug)
             Console.WriteLine("[~] Initializing Global Keys...");
             try
             {
-                CodeWalker.GameFiles.GTA5Keys.LoadFromPath(gtaPath, null);
+                GTA5Keys.LoadFromPath(gtaPath, null);
                 Ok("Keys loaded.");
             }
             catch (Exception ex)
@@ -308,7 +308,6 @@ namespace AddonScanner
 
                 var found = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // this DLC's models, also those an earlier DLC added
                 bool foundAnyVehiclesMeta = false;
-                int fileReads = 0;
 
                 foreach (var entry in rpf.AllEntries)
                 {
@@ -319,11 +318,9 @@ namespace AddonScanner
 
                     if (entry is RpfFileEntry fileEntry)
                     {
-                        int fileBefore = collection.Count;
                         string textContent = GetTextFromEntry(rpf, fileEntry) ?? throw new InvalidDataException("vehicles.meta could not be extracted");
                         ExtractModelsFromMeta(textContent, found);
                         collection.UnionWith(found);
-                        fileReads += (collection.Count - fileBefore);
                     }
                 }
 
