@@ -250,7 +250,7 @@ namespace IDE2YTYPGUI2
                     archl._TimeArchetypeDef._BaseArchetypeDef.bsRadius = g.bsRadius;
 
                     archl._TimeArchetypeDef._BaseArchetypeDef.textureDictionary = JenkHash.GenHash(g.TxdName);
-                    archl._TimeArchetypeDef._BaseArchetypeDef.lodDist = float.Parse(AppWindow.txtLodDist.Text, CultureInfo.InvariantCulture); ;
+                    archl._TimeArchetypeDef._BaseArchetypeDef.lodDist = float.Parse(AppWindow.txtLodDist.Text, CultureInfo.InvariantCulture);
                     archl._TimeArchetypeDef._BaseArchetypeDef.flags = 12582912;
                     archl._TimeArchetypeDef._BaseArchetypeDef.name = JenkHash.GenHash(g.ModeloNom);
 
@@ -260,7 +260,7 @@ namespace IDE2YTYPGUI2
 
 
                     archl._TimeArchetypeDef._BaseArchetypeDef.assetName = JenkHash.GenHash(g.ModeloNom);
-                    archl._TimeArchetypeDef._BaseArchetypeDef.hdTextureDist = float.Parse(AppWindow.txtTextDist.Text, CultureInfo.InvariantCulture); ;
+                    archl._TimeArchetypeDef._BaseArchetypeDef.hdTextureDist = float.Parse(AppWindow.txtTextDist.Text, CultureInfo.InvariantCulture);
 
                     archetypes.Add(archl);
                 }
@@ -293,8 +293,8 @@ namespace IDE2YTYPGUI2
                 {
                     IDEstr = idestr; 
                     string[] partesLinea = idestr.Split(',');
-                    ModeloNom = partesLinea[1].Trim().ToString();
-                    TxdName = partesLinea[2].Trim().ToString();
+                    ModeloNom = partesLinea[1].Trim();
+                    TxdName = partesLinea[2].Trim();
 
                     datosYDR(ModeloNom, bbMinX, bbMinY, bbMinZ, bbMaxX, bbMaxY, bbMaxZ, bsCentreX, bsCentreY, bsCentreZ, bsRadius);
                 }
@@ -324,7 +324,7 @@ namespace IDE2YTYPGUI2
                     }
                     catch (Exception)
                     {
-                        MainWindow.AppWindow.txtMissing.AppendText(ydrname.ToString() + "\n");
+                        MainWindow.AppWindow.txtMissing.AppendText(ydrname + "\n");
                         BbMaxX = ydrtemp.Drawable.BoundingBoxMax.X;
                         BbMaxY = ydrtemp.Drawable.BoundingBoxMax.Y;
                         BbMaxZ = ydrtemp.Drawable.BoundingBoxMax.Z;
@@ -400,7 +400,7 @@ namespace IDE2YTYPGUI2
                     }
                     catch (Exception)
                     {
-                        MainWindow.AppWindow.txtMissing.AppendText(ydrname.ToString() + "\n");
+                        MainWindow.AppWindow.txtMissing.AppendText(ydrname + "\n");
                         BbMaxX = ydrtemp.Drawable.BoundingBoxMax.X;
                         BbMaxY = ydrtemp.Drawable.BoundingBoxMax.Y;
                         BbMaxZ = ydrtemp.Drawable.BoundingBoxMax.Z;
