@@ -57,7 +57,7 @@ public sealed class DroneScript : Script
     [DllImport("user32.dll")] private static extern IntPtr GetForegroundWindow();
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
     [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int virtualKey);
-    private bool exists { get { return (Entity)drone != (Entity)null && drone.Exists(); } }
+    private bool exists { get { return drone != null && drone.Exists(); } }
     private GtaPlayerTeleport teleport = new GtaPlayerTeleport();
     private readonly CameraGimbal gimbal = new CameraGimbal();
     private readonly Dictionary<string, FlightTask> tasks = new Dictionary<string, FlightTask>();
@@ -106,15 +106,15 @@ public sealed class DroneScript : Script
         drone = World.CreateVehicle(model, position, player.Heading);
         model.MarkAsNoLongerNeeded();
         if (!exists) throw new InvalidOperationException("Unable to create Mavic vehicle");
-        ((Entity)drone).IsPersistent = true; ((Entity)drone).IsInvincible = true; ((Entity)drone).IsVisible = true;
+        drone.IsPersistent = true; drone.IsInvincible = true; drone.IsVisible = true;
         Function.Call(Hash.RESET_ENTITY_ALPHA, drone.Handle);
-        ((Entity)drone).IsCollisionEnabled = true; ((Entity)drone).IsPositionFrozen = true; ((Entity)drone).Position = position;
+        drone.IsCollisionEnabled = true; drone.IsPositionFrozen = true; drone.Position = position;
         UpdateMotors();
         Function.Call(Hash.SET_ENTITY_HAS_GRAVITY, drone.Handle, false);
         Function.Call(Hash.SET_ENTITY_VELOCITY, drone.Handle, 0f, 0f, 0f);
-        home = hold = ((Entity)drone).Position;
+        home = hold = drone.Position;
         GroundBelowDrone();
-        droneBlip = ((Entity)drone).AddBlip();
+        droneBlip = drone.AddBlip();
         droneBlip.Sprite = BlipSprite.Helicopter;
         droneBlip.Color = BlipColor.Green;
         droneBlip.Name = "Mavic Drone";
@@ -132,18 +132,18 @@ public sealed class DroneScript : Script
         pilot.Task.ClearAllImmediately();
         pilot.IsCollisionEnabled = false; pilot.IsPositionFrozen = true; pilot.IsVisible = false; pilot.IsInvincible = true;
         piloting = true;
-        if (camera == null || !camera.Exists()) camera = World.CreateCamera(((Entity)drone).Position, Vector3.Zero, 80f);
+        if (camera == null || !camera.Exists()) camera = World.CreateCamera(drone.Position, Vector3.Zero, 80f);
         World.RenderingCamera = camera;
         UpdateCamera();
     }
     private void Exit()
     {
-        if (piloting && (Entity)pilot != (Entity)null && pilot.Exists()) {
+        if (piloting && pilot != null && pilot.Exists()) {
             Vector3 exitPosition = pilot.Position;
             if (exists) {
-                Vector3 probe = PilotView.ExitProbe(((Entity)drone).Position, ((Entity)drone).ForwardVector);
+                Vector3 probe = PilotView.ExitProbe(drone.Position, drone.ForwardVector);
                 Function.Call(Hash.REQUEST_COLLISION_AT_COORD, probe.X, probe.Y, probe.Z);
-                float groundHeight = GroundAt(probe, ((Entity)drone).Position.Z - clearance);
+                float groundHeight = GroundAt(probe, drone.Position.Z - clearance);
                 exitPosition = PilotView.GroundExit(probe, groundHeight, pilotGroundOffset);
             }
             pilot.Detach();
@@ -155,8 +155,8 @@ public sealed class DroneScript : Script
         capture?.Update(null, false);
         if (camera != null) { World.RenderingCamera = null; if (camera.Exists()) camera.Delete(); camera = null; }
         Function.Call(Hash.CLEAR_FOCUS);
-        if (exists && !apiControl) { Finish("cancelled", "Pilot exited"); hold = ((Entity)drone).Position; ((Entity)drone).Velocity = Vector3.Zero; }
-        if (exists) { ((Entity)drone).IsVisible = true; Function.Call(Hash.RESET_ENTITY_ALPHA, drone.Handle); }
+        if (exists && !apiControl) { Finish("cancelled", "Pilot exited"); hold = drone.Position; drone.Velocity = Vector3.Zero; }
+        if (exists) { drone.IsVisible = true; Function.Call(Hash.RESET_ENTITY_ALPHA, drone.Handle); }
     }
     private void OnKeyDown(object sender, KeyEventArgs e)
     {
@@ -189,14 +189,14 @@ public sealed class DroneScript : Script
             }
             if (e.KeyCode == config.Key("enter_exit")) {
                 if (piloting) Despawn("Pilot exited");
-                else if (Game.Player.Character.Position.DistanceTo(((Entity)drone).Position) <= 3f) Enter();
+                else if (Game.Player.Character.Position.DistanceTo(drone.Position) <= 3f) Enter();
                 return;
             }
             if (!piloting) return;
             e.Handled = true; e.SuppressKeyPress = true;
             DisablePilotControls();
             if (e.KeyCode == config.Key("camera")) firstPerson = !firstPerson;
-            if (e.KeyCode == config.Key("hover")) { apiControl = false; Finish("cancelled", "Keyboard takeover"); hold = ((Entity)drone).Position; }
+            if (e.KeyCode == config.Key("hover")) { apiControl = false; Finish("cancelled", "Keyboard takeover"); hold = drone.Position; }
             if (apiControl) return;
             if (e.KeyCode == config.Key("takeoff")) { armed = true; Start("takeoffAsync", new Dictionary<string, object>()); }
             if (e.KeyCode == config.Key("land")) Start("landAsync", new Dictionary<string, object>());
@@ -219,23 +219,23 @@ public sealed class DroneScript : Script
         }
         try { world.Tick(WorldExemptions(), false); } catch (Exception error) { Log("World settings: " + error.Message); }
         try { teleport.Tick(); } catch (Exception error) { Log("Player teleport: " + error.Message); }
-        if (pilotingTeleport && !teleport.Active) { if (exists) hold = ((Entity)drone).Position; groundProbeTime = -1; pilotingTeleport = false; }
+        if (pilotingTeleport && !teleport.Active) { if (exists) hold = drone.Position; groundProbeTime = -1; pilotingTeleport = false; }
         if (teleport.Active) for (int player = 0; player < 3; ++player) {
             Function.Call(Hash.DISABLE_CONTROL_ACTION, player, 23, true);
             Function.Call(Hash.DISABLE_CONTROL_ACTION, player, 75, true);
         }
         if (!exists) { if (piloting || sensorView) Exit(); capture.Update(null, false); Finish("failed", "Drone missing"); return; }
         try {
-            if (Game.IsPaused) { ((Entity)drone).Velocity = Vector3.Zero; capture.Update(null, false); return; }
-            if (piloting || Game.Player.Character.Position.DistanceTo(((Entity)drone).Position) <= 4f) {
+            if (Game.IsPaused) { drone.Velocity = Vector3.Zero; capture.Update(null, false); return; }
+            if (piloting || Game.Player.Character.Position.DistanceTo(drone.Position) <= 4f) {
                 for (int player = 0; player < 3; ++player) Function.Call(Hash.DISABLE_CONTROL_ACTION, player, 23, true);
             }
             if (piloting) {
                 DisablePilotControls();
-                if ((Entity)pilot == (Entity)null || !pilot.Exists() || pilot.IsDead) { Despawn("Pilot unavailable"); return; }
+                if (pilot == null || !pilot.Exists() || pilot.IsDead) { Despawn("Pilot unavailable"); return; }
                 pilot.IsVisible = false; pilot.IsCollisionEnabled = false; pilot.IsPositionFrozen = true;
-                var position = ((Entity)drone).Position;
-                Function.Call(Hash.SET_ENTITY_COORDS_NO_OFFSET, (pilot).Handle, position.X, position.Y, position.Z, true, true, true);
+                var position = drone.Position;
+                Function.Call(Hash.SET_ENTITY_COORDS_NO_OFFSET, pilot.Handle, position.X, position.Y, position.Z, true, true, true);
                 Function.Call(Hash.HIDE_HUD_AND_RADAR_THIS_FRAME);
                 Function.Call(Hash.HIDE_HUD_COMPONENT_THIS_FRAME, 14);
             }
@@ -248,7 +248,7 @@ public sealed class DroneScript : Script
                 if (speedNotice != null && Game.GameTime < speedNoticeUntil) speedNotice.Draw();
             }
             capture.Update(camera, sensorsEnabled && (piloting || sensorView));
-            if (!teleport.Active && (piloting || apiControl || sensorView)) Function.Call(Hash.SET_FOCUS_POS_AND_VEL, ((Entity)drone).Position.X, ((Entity)drone).Position.Y, ((Entity)drone).Position.Z, 0f, 0f, 0f);
+            if (!teleport.Active && (piloting || apiControl || sensorView)) Function.Call(Hash.SET_FOCUS_POS_AND_VEL, drone.Position.X, drone.Position.Y, drone.Position.Z, 0f, 0f, 0f);
         }
         catch (Exception error) { Finish("failed", error.Message); Log(error.Message); Despawn("Flight error"); }
     }
@@ -256,7 +256,7 @@ public sealed class DroneScript : Script
     {
         bool wasConnected = controllerFrame != null;
         controllerFrame = controller.Read();
-        if (wasConnected && controllerFrame == null && exists && piloting && armed && !apiControl && !teleport.Active) { Finish("cancelled", "Controller disconnected; hovering"); hold = ((Entity)drone).Position; }
+        if (wasConnected && controllerFrame == null && exists && piloting && armed && !apiControl && !teleport.Active) { Finish("cancelled", "Controller disconnected; hovering"); hold = drone.Position; }
         sticks = ControllerInput.Mode2(Focused() && !teleport.Active ? controllerFrame : null, config.controller.deadzone);
         var buttons = controllerFrame?.Buttons ?? ControllerButtons.None;
         string source = controllerFrame?.Source;
@@ -264,7 +264,7 @@ public sealed class DroneScript : Script
         previousButtons = buttons; previousControllerSource = source;
         if (!Focused() || teleport.Active || !piloting || newButtons == ControllerButtons.None) return;
         try {
-            if ((newButtons & ControllerButtons.Hover) != 0) { apiControl = false; Finish("cancelled", "Controller takeover"); hold = ((Entity)drone).Position; return; }
+            if ((newButtons & ControllerButtons.Hover) != 0) { apiControl = false; Finish("cancelled", "Controller takeover"); hold = drone.Position; return; }
             if ((newButtons & ControllerButtons.Camera) != 0) firstPerson = !firstPerson;
             if (apiControl) return;
             if ((newButtons & ControllerButtons.Land) != 0) { if (armed) Start("landAsync", new Dictionary<string, object>()); }
@@ -290,7 +290,7 @@ public sealed class DroneScript : Script
     private float GroundAt(Vector3 position, float fallback) { return GtaGroundProbe.Below(position, 0f, null).Height.GetValueOrDefault(fallback); }
     private GroundSurface GroundBelowDrone()
     {
-        Vector3 position = ((Entity)drone).Position;
+        Vector3 position = drone.Position;
         if (groundProbeTime != Game.GameTime || groundPosition != position) { ground = GtaGroundProbe.Below(position, clearance, drone); groundPosition = position; groundProbeTime = Game.GameTime; }
         return ground;
     }
@@ -332,7 +332,7 @@ public sealed class DroneScript : Script
         if (!exists) throw new InvalidOperationException("Drone not spawned; press F7 or call reset");
         if (method == "enableApiControl") {
             apiControl = B(p, "enabled");
-            Finish("cancelled", "Control owner changed"); hold = ((Entity)drone).Position;
+            Finish("cancelled", "Control owner changed"); hold = drone.Position;
             if (!apiControl && !piloting && !sensorView) Function.Call(Hash.CLEAR_FOCUS);
             return new { enabled = apiControl };
         }
@@ -370,17 +370,17 @@ public sealed class DroneScript : Script
             if (!arm && armed && !GroundBelowDrone().IsNear(0.35f)) throw new InvalidOperationException("Land before disarming; a nearby floor must be detected");
             armed = arm;
             if (!arm) Finish("cancelled", "Disarmed");
-            hold = ((Entity)drone).Position;
+            hold = drone.Position;
             return new { armed = armed };
         }
-        if (method == "cancelLastTask") { Finish("cancelled", "Cancelled by API"); hold = ((Entity)drone).Position; return new { cancelled = true }; }
+        if (method == "cancelLastTask") { Finish("cancelled", "Cancelled by API"); hold = drone.Position; return new { cancelled = true }; }
         return Start(method, p).Summary();
     }
     private FlightTask Start(string method, Dictionary<string, object> p)
     {
         if (!armed) throw new InvalidOperationException("Arm motors before flight");
         float maxSpeed = method == "moveToZAsync" ? parameters["max_vertical_speed"] : parameters["max_horizontal_speed"];
-        FlightTask task = new FlightTask { method = method, gameStarted = Game.GameTime, timeout = N(p, "timeout_sec", 30f), duration = N(p, "duration", 1f), speed = N(p, "velocity", Math.Min(parameters["default_speed"], maxSpeed)), target = ((Entity)drone).Position };
+        FlightTask task = new FlightTask { method = method, gameStarted = Game.GameTime, timeout = N(p, "timeout_sec", 30f), duration = N(p, "duration", 1f), speed = N(p, "velocity", Math.Min(parameters["default_speed"], maxSpeed)), target = drone.Position };
         if (task.timeout < 1f || task.timeout > 120f || task.duration < 0.05 || task.duration > 60f || task.speed < 0.1f || task.speed > maxSpeed) throw new ArgumentException("Invalid flight limits or speed exceeds configured maximum");
         switch (method)
         {
@@ -399,7 +399,7 @@ public sealed class DroneScript : Script
             default: throw new ArgumentException("Unsupported flight method: " + method);
         }
         if (Math.Abs(task.yawRate) > parameters["max_yaw_rate"]) throw new ArgumentException("Yaw rate exceeds configured limit");
-        Finish("cancelled", "Replaced by new flight command"); hold = ((Entity)drone).Position;
+        Finish("cancelled", "Replaced by new flight command"); hold = drone.Position;
         active = task; tasks[task.task_id] = task; taskOrder.Enqueue(task.task_id);
         while (taskOrder.Count > 128) tasks.Remove(taskOrder.Dequeue());
         return task;
@@ -407,15 +407,15 @@ public sealed class DroneScript : Script
     private void Finish(string status, string message = "")
     {
         if (active != null) { active.status = status; active.message = message; active = null; }
-        if (exists) { hold = ((Entity)drone).Position; ((Entity)drone).Velocity = Vector3.Zero; }
+        if (exists) { hold = drone.Position; drone.Velocity = Vector3.Zero; }
     }
-    private Vector3 BodyVelocity(Vector3 v) { Vector3 forward = ((Entity)drone).ForwardVector; forward.Z = 0; forward.Normalize(); Vector3 right = new Vector3(forward.Y, -forward.X, 0); return forward * v.X + right * v.Y - Vector3.WorldUp * v.Z; }
+    private Vector3 BodyVelocity(Vector3 v) { Vector3 forward = drone.ForwardVector; forward.Z = 0; forward.Normalize(); Vector3 right = new Vector3(forward.Y, -forward.X, 0); return forward * v.X + right * v.Y - Vector3.WorldUp * v.Z; }
     private Vector3 Limit(Vector3 v, float speed) { if (v.Length() > speed) { v.Normalize(); v *= speed; } float horizontal = (float)Math.Sqrt(v.X*v.X+v.Y*v.Y); if (horizontal > parameters["max_horizontal_speed"]) { v.X *= parameters["max_horizontal_speed"]/horizontal; v.Y *= parameters["max_horizontal_speed"]/horizontal; } v.Z = Math.Max(-parameters["max_vertical_speed"], Math.Min(parameters["max_vertical_speed"], v.Z)); return v; }
     private void UpdateFlight(float dt)
     {
         GroundSurface surface = GroundBelowDrone();
         Function.Call(Hash.SET_ENTITY_HAS_GRAVITY, drone.Handle, false);
-        ((Entity)drone).IsPositionFrozen = !armed; Vector3 velocity = Vector3.Zero; float yawRate = 0f; bool manual = false;
+        drone.IsPositionFrozen = !armed; Vector3 velocity = Vector3.Zero; float yawRate = 0f; bool manual = false;
         if (armed && piloting && !apiControl) {
             Vector3 input = new Vector3((Pressed("forward") ? 1 : 0) - (Pressed("backward") ? 1 : 0), (Pressed("right") ? 1 : 0) - (Pressed("left") ? 1 : 0), 0);
             if (input.X == 0) input.X = sticks.Forward; if (input.Y == 0) input.Y = sticks.Right;
@@ -425,10 +425,10 @@ public sealed class DroneScript : Script
             yawRate = ((Pressed("yaw_right") ? 1 : 0) - (Pressed("yaw_left") ? 1 : 0)) * parameters["keyboard_yaw_rate"];
             if (yawRate == 0) yawRate = sticks.Yaw * parameters["keyboard_yaw_rate"];
             manual = input.Length() > 0 || yawRate != 0;
-            if (manual) { Finish("cancelled", "Manual flight input"); velocity = BodyVelocity(input); hold = ((Entity)drone).Position; }
+            if (manual) { Finish("cancelled", "Manual flight input"); velocity = BodyVelocity(input); hold = drone.Position; }
         }
         if (armed && !manual) {
-            if (active == null) velocity = Limit((hold - ((Entity)drone).Position) * parameters["hover_gain"], parameters["default_speed"]);
+            if (active == null) velocity = Limit((hold - drone.Position) * parameters["hover_gain"], parameters["default_speed"]);
             else {
                 float elapsed = (Game.GameTime - active.gameStarted) / 1000f;
                 FlightTask task = active;
@@ -441,22 +441,22 @@ public sealed class DroneScript : Script
                         if (elapsed >= task.duration) { Finish("succeeded"); break; }
                         velocity = task.body ? BodyVelocity(task.velocity) : new Vector3(task.velocity.Y, task.velocity.X, -task.velocity.Z); yawRate = task.yawRate; break;
                     case "rotateByYawRateAsync":
-                        velocity = Limit((hold - ((Entity)drone).Position) * parameters["hover_gain"], parameters["default_speed"]);
+                        velocity = Limit((hold - drone.Position) * parameters["hover_gain"], parameters["default_speed"]);
                         if (elapsed >= task.duration) { Finish("succeeded"); break; }
                         yawRate = task.yawRate; break;
                     case "rotateToYawAsync":
-                        velocity = Limit((hold - ((Entity)drone).Position) * parameters["hover_gain"], parameters["default_speed"]);
-                        float yawError = Wrap(task.yawTarget - Wrap(-((Entity)drone).Heading));
+                        velocity = Limit((hold - drone.Position) * parameters["hover_gain"], parameters["default_speed"]);
+                        float yawError = Wrap(task.yawTarget - Wrap(-drone.Heading));
                         if (Math.Abs(yawError) < 2f) { Finish("succeeded"); break; }
                         yawRate = Math.Max(-60f, Math.Min(60f, yawError * 2f)); break;
                     case "landAsync":
                         float? altitude = surface.Altitude;
                         velocity = new Vector3(0f, 0f, -Math.Min(parameters["landing_speed"], Math.Max(0.3f, altitude ?? parameters["landing_speed"])));
                         if (!surface.IsNear(0.2f)) break;
-                        Vector3 landed = ((Entity)drone).Position; landed.Z = surface.Height.Value + clearance; ((Entity)drone).Position = landed;
+                        Vector3 landed = drone.Position; landed.Z = surface.Height.Value + clearance; drone.Position = landed;
                         armed = false; Finish("succeeded"); velocity = Vector3.Zero; break;
                     default:
-                        Vector3 offset = task.target - ((Entity)drone).Position;
+                        Vector3 offset = task.target - drone.Position;
                         if (offset.Length() <= 0.2f) Finish("succeeded"); else velocity = Limit(offset * parameters["hover_gain"], task.speed);
                         break;
                 }
@@ -464,13 +464,13 @@ public sealed class DroneScript : Script
             }
         }
         velocity.Z = surface.LimitDescent(velocity.Z, dt);
-        if (armed && active != null && ((Entity)drone).HasCollided)
+        if (armed && active != null && drone.HasCollided)
         {
-            if (((Entity)drone).Velocity.Length() > 0.5f && !surface.IsNear(0.4f)) { Finish("failed", "Collision detected"); velocity = Vector3.Zero; }
+            if (drone.Velocity.Length() > 0.5f && !surface.IsNear(0.4f)) { Finish("failed", "Collision detected"); velocity = Vector3.Zero; }
         }
         yawRate = Math.Max(-parameters["max_yaw_rate"], Math.Min(parameters["max_yaw_rate"], yawRate));
-        ((Entity)drone).Rotation = new Vector3(0, 0, ((Entity)drone).Heading - yawRate * dt);
-        ((Entity)drone).Velocity = Limit(velocity, 100); ((Entity)drone).IsPositionFrozen = !armed; UpdateMotors();
+        drone.Rotation = new Vector3(0, 0, drone.Heading - yawRate * dt);
+        drone.Velocity = Limit(velocity, 100); drone.IsPositionFrozen = !armed; UpdateMotors();
     }
     private void UpdateMotors()
     {
@@ -481,10 +481,10 @@ public sealed class DroneScript : Script
     }
     private void UpdateCamera()
     {
-        if (camera == null || !camera.Exists()) camera = World.CreateCamera(((Entity)drone).Position, Vector3.Zero, 80f);
+        if (camera == null || !camera.Exists()) camera = World.CreateCamera(drone.Position, Vector3.Zero, 80f);
         Function.Call(Hash.SET_CAM_NEAR_CLIP, camera.Handle, 0.05f);
         Function.Call(Hash.SET_CAM_FAR_CLIP, camera.Handle, 1000f);
-        PilotView.Update(new GtaPilotCamera(camera), ((Entity)drone).Position, ((Entity)drone).ForwardVector, firstPerson, frontOffset, parameters["first_person_fov"], parameters["third_person_fov"], gimbal.Pitch);
+        PilotView.Update(new GtaPilotCamera(camera), drone.Position, drone.ForwardVector, firstPerson, frontOffset, parameters["first_person_fov"], parameters["third_person_fov"], gimbal.Pitch);
     }
     private void DisablePilotControls() { for (int player = 0; player < 3; ++player) { Function.Call(Hash.DISABLE_ALL_CONTROL_ACTIONS, player); Function.Call(Hash.DISABLE_CONTROL_ACTION, player, 22, true); Function.Call(Hash.DISABLE_CONTROL_ACTION, player, 75, true); Function.Call(Hash.DISABLE_CONTROL_ACTION, player, 0, true); } }
     private object State()
@@ -495,23 +495,23 @@ public sealed class DroneScript : Script
                 api_control = apiControl, armed = armed, piloting = piloting, last_error = lastError, foreground = Foreground(), paused = Game.IsPaused, player_position = V(Game.Player.Character.Position), player_heading = Game.Player.Character.Heading,
                 player_teleport = teleport.Last, controller = ControllerSummary(), parameters = parameters.Snapshot(), world = world.Snapshot(), sensors = capture.Summary(sensorsEnabled, false) };
         }
-        Vector3 local = ((Entity)drone).Position - home; Vector3 velocity = ((Entity)drone).Velocity; GroundSurface surface = GroundBelowDrone();
+        Vector3 local = drone.Position - home; Vector3 velocity = drone.Velocity; GroundSurface surface = GroundBelowDrone();
         bool cameraExists = camera != null && camera.Exists();
         return new { spawned = true, vehicle = "drone", model = config.model, version = ModVersion,
             timestamp_ms = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), game_time_ms = Game.GameTime,
-            position = new { x = local.Y, y = local.X, z = -local.Z }, velocity = new { x = velocity.Y, y = velocity.X, z = -velocity.Z }, gta_position = new { x = ((Entity)drone).Position.X, y = ((Entity)drone).Position.Y, z = ((Entity)drone).Position.Z }, yaw = Wrap(-((Entity)drone).Heading), altitude = surface.Altitude, speed = velocity.Length(), ground_detected = surface.Height.HasValue, ground_height = surface.Height, landed_state = (!armed ? "landed" : velocity.Length() > 0.15f ? "flying" : "hover"),
+            position = new { x = local.Y, y = local.X, z = -local.Z }, velocity = new { x = velocity.Y, y = velocity.X, z = -velocity.Z }, gta_position = new { x = drone.Position.X, y = drone.Position.Y, z = drone.Position.Z }, yaw = Wrap(-drone.Heading), altitude = surface.Altitude, speed = velocity.Length(), ground_detected = surface.Height.HasValue, ground_height = surface.Height, landed_state = (!armed ? "landed" : velocity.Length() > 0.15f ? "flying" : "hover"),
             armed = armed, api_control = apiControl, piloting = piloting, camera_mode = firstPerson ? "first_person" : "third_person", camera_pitch = gimbal.Pitch,
-            engine_on = drone.IsEngineRunning, rpm = drone.CurrentRPM, throttle = armed ? 1f : 0f, collided = ((Entity)drone).HasCollided, task = active == null ? (object)null : active.Summary(), last_error = lastError, visible = ((Entity)drone).IsVisible, player_in_vehicle = Game.Player.Character.IsInVehicle(), player_distance = Game.Player.Character.Position.DistanceTo(((Entity)drone).Position),
+            engine_on = drone.IsEngineRunning, rpm = drone.CurrentRPM, throttle = armed ? 1f : 0f, collided = drone.HasCollided, task = active == null ? (object)null : active.Summary(), last_error = lastError, visible = drone.IsVisible, player_in_vehicle = Game.Player.Character.IsInVehicle(), player_distance = Game.Player.Character.Position.DistanceTo(drone.Position),
             camera_active = cameraExists && camera.IsActive, camera_position = cameraExists ? V(camera.Position) : null, camera_forward = cameraExists ? V(camera.Direction) : null, camera_rotation = cameraExists ? V(camera.Rotation) : null, camera_right = cameraExists ? V(camera.RightVector) : null, camera_up = cameraExists ? V(camera.UpVector) : null,
-            drone_forward = V(((Entity)drone).ForwardVector), player_position = V(Game.Player.Character.Position), player_heading = Game.Player.Character.Heading, player_teleport = teleport.Last, foreground = Foreground(), paused = Game.IsPaused, run_when_unfocused = config.run_when_unfocused, controller = ControllerSummary(), parameters = parameters.Snapshot(), world = world.Snapshot(), sensors = capture.Summary(sensorsEnabled, sensorsEnabled && (piloting || sensorView)) };
+            drone_forward = V(drone.ForwardVector), player_position = V(Game.Player.Character.Position), player_heading = Game.Player.Character.Heading, player_teleport = teleport.Last, foreground = Foreground(), paused = Game.IsPaused, run_when_unfocused = config.run_when_unfocused, controller = ControllerSummary(), parameters = parameters.Snapshot(), world = world.Snapshot(), sensors = capture.Summary(sensorsEnabled, sensorsEnabled && (piloting || sensorView)) };
     }
     private static object V(Vector3 v) { return new { x = v.X, y = v.Y, z = v.Z }; }
     private ISet<int> WorldExemptions()
     {
-        HashSet<int> exempt = new HashSet<int>(); exempt.Add((Game.Player.Character).Handle);
-        if (exists) { exempt.Add((drone).Handle); }
+        HashSet<int> exempt = new HashSet<int>(); exempt.Add(Game.Player.Character.Handle);
+        if (exists) { exempt.Add(drone.Handle); }
         Vehicle currentVehicle = Game.Player.Character.CurrentVehicle;
-        if ((Entity)currentVehicle != (Entity)null && currentVehicle.Exists()) { exempt.Add(currentVehicle.Handle); }
+        if (currentVehicle != null && currentVehicle.Exists()) { exempt.Add(currentVehicle.Handle); }
         return exempt;
     }
     private void OnAborted(object sender, EventArgs e)
