@@ -68,7 +68,7 @@ public static class ControllerInput {
             LeftY = HidAxis(report[offset + 1]),
             RightX = HidAxis(report[offset + 2]),
             RightY = HidAxis(report[offset + 3]),
-            Buttons = (ControllerButtons)(((actions & 0x20) != 0 ? 1 : 0) | ((actions & 0x40) != 0 ? 2 : 0) | ((actions & 0x10) != 0 ? 4 : 0) | ((actions & 0x80) != 0 ? 8 : 0)),
+            Buttons = ((actions & 0x20) != 0 ? ControllerButtons.Takeoff : ControllerButtons.None) | ((actions & 0x40) != 0 ? ControllerButtons.Land : ControllerButtons.None) | ((actions & 0x10) != 0 ? ControllerButtons.Hover : ControllerButtons.None) | ((actions & 0x80) != 0 ? ControllerButtons.Camera : ControllerButtons.None),
             Source = bluetooth ? "DualSense Bluetooth" : "DualSense USB",
             Timestamp = timestamp
         };
@@ -146,7 +146,7 @@ public sealed class WindowsController : IDisposable {
                     XGamepad g = state.Gamepad;
                     return new ControllerFrame {
                         LeftX = Stick(g.LeftX), LeftY = -Stick(g.LeftY), RightX = Stick(g.RightX), RightY = -Stick(g.RightY),
-                        Buttons = (ControllerButtons)(((g.Buttons & 0x1000) != 0 ? 1 : 0) | ((g.Buttons & 0x2000) != 0 ? 2 : 0) | ((g.Buttons & 0x4000) != 0 ? 4 : 0) | ((g.Buttons & 0x8000) != 0 ? 8 : 0)),
+                        Buttons = ((g.Buttons & 0x1000) != 0 ? ControllerButtons.Takeoff : ControllerButtons.None) | ((g.Buttons & 0x2000) != 0 ? ControllerButtons.Land : ControllerButtons.None) | ((g.Buttons & 0x4000) != 0 ? ControllerButtons.Hover : ControllerButtons.None) | ((g.Buttons & 0x8000) != 0 ? ControllerButtons.Camera : ControllerButtons.None),
                         Source = "XInput / Steam Input", Timestamp = Environment.TickCount & int.MaxValue
                     };
                 }

@@ -121,10 +121,10 @@ namespace GtaDrone.WorldControl {
             if (Active) throw new InvalidOperationException("Player teleport already in progress");
             var player = Game.Player.Character;
             Entity actor = pilotedDrone ?? (player.IsInVehicle() ? player.CurrentVehicle : (Entity)player);
-            var minimumFound = new OutputArgument();
+            var minimum = new OutputArgument();
             var maximum = new OutputArgument();
-            Function.Call(Hash.GET_MODEL_DIMENSIONS, actor.Model.Hash, minimumFound, maximum);
-            float clearance = droneClearance ?? Math.Max(0.5f, -minimumFound.GetResult<Vector3>().Z + 0.15f);
+            Function.Call(Hash.GET_MODEL_DIMENSIONS, actor.Model.Hash, minimum, maximum);
+            float clearance = droneClearance ?? Math.Max(0.5f, -minimum.GetResult<Vector3>().Z + 0.15f);
             active = new PlayerTeleport(new GtaWorldEntity(actor), new GtaTeleportScene(actor), new Vector3(x, y, 0f), clearance, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             jobs[active.Id] = active;
             order.Enqueue(active.Id);
