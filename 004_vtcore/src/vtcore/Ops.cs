@@ -111,17 +111,17 @@ internal static class Ops
 
         if (string.IsNullOrEmpty(img))
             throw new VtException("Kein Bild angegeben.");
-        var (rgba2, w, h) = RawImage.Read(img);
+        var (pixels, w, h) = RawImage.Read(img);
 
         TextureFormat f;
         if (string.IsNullOrEmpty(fmt) || fmt == "keep")
-            f = isNew ? (Tex.HasAlpha(rgba2) ? TextureFormat.D3DFMT_DXT5 : TextureFormat.D3DFMT_DXT1)
+            f = isNew ? (Tex.HasAlpha(pixels) ? TextureFormat.D3DFMT_DXT5 : TextureFormat.D3DFMT_DXT1)
                       : Tex.WritableFormat(t.Format);
         else if (fmt == "auto")
-            f = Tex.HasAlpha(rgba2) ? TextureFormat.D3DFMT_DXT5 : TextureFormat.D3DFMT_DXT1;
+            f = Tex.HasAlpha(pixels) ? TextureFormat.D3DFMT_DXT5 : TextureFormat.D3DFMT_DXT1;
         else
             f = Tex.ParseFormat(fmt);
-        Tex.Fill(t, rgba2, w, h, f, mips);
+        Tex.Fill(t, pixels, w, h, f, mips);
     }
 
     public static JsonObject Edit(JsonNode req)

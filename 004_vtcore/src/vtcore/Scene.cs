@@ -36,8 +36,7 @@ internal static class Scene {
         if (p.DataType == 0) {                       // texture
           if (p.Data is TextureBase t && !string.IsNullOrEmpty(t.Name)) tex[pn] = t.Name;
         } else {
-          object dobj = p.Data;
-          if (dobj is Vector4 v) vec[pn] = new JsonArray(Fin(v.X), Fin(v.Y), Fin(v.Z), Fin(v.W));
+          if (p.Data is Vector4 v) vec[pn] = new JsonArray(Fin(v.X), Fin(v.Y), Fin(v.Z), Fin(v.W));
         }
       }
     }
