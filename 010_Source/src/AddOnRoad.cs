@@ -184,7 +184,7 @@ public class AddonToRoad : Script
             _decorRegistered = true;
             try
             {
-                GTA.Native.Function.Call(GTA.Native.Hash.DECOR_REGISTER, "ATR_VEHICLE", 2);
+                Function.Call(Hash.DECOR_REGISTER, "ATR_VEHICLE", 2);
             }
             catch { }
         }
